@@ -22,7 +22,7 @@ public static class ChuKyPhatHanh
     /// <summary>
     /// Weak table keyed by client, so channel state is dropped when the HttpClient is collected.
     /// </summary>
-    private static readonly ConditionalWeakTable<HttpClient, Kenh> CacKenh = [];
+    private static readonly ConditionalWeakTable<HttpClient, Kenh> CacKenh = new();
 
     public sealed class DaKy
     {

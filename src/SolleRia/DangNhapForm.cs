@@ -29,19 +29,19 @@ public sealed class DangNhapForm : HopThoaiLC {
         };
 
         var giaiThich = TaoNhan("Máy này cần đăng nhập tài khoản game một lần để vào game. " +
-                                "Mật khẩu chỉ gửi qua HTTPS tới máy chủ, launcher không lưu.", dom: true);
+                                "Mật khẩu chỉ gửi qua HTTPS tới máy chủ, launcher không lưu.", phu: true);
         giaiThich.AutoSize = false;
         giaiThich.Size = new Size(P(400), P(40));
         giaiThich.Location = new Point(0, 0);
 
-        var nhanTk = TaoNhan("Tài khoản", dom: false);
+        var nhanTk = TaoNhan("Tài khoản", phu: false);
         nhanTk.Location = new Point(0, P(52));
         _tk = TaoO(matKhau: false);
         _tk.Location = new Point(P(110), P(48));
         _tk.Width = P(290);
         _tk.Text = tt.TaiKhoan ?? "";
 
-        var nhanMk = TaoNhan("Mật khẩu", dom: false);
+        var nhanMk = TaoNhan("Mật khẩu", phu: false);
         nhanMk.Location = new Point(0, P(90));
         _mk = TaoO(matKhau: true);
         _mk.Location = new Point(P(110), P(86));
@@ -58,11 +58,11 @@ public sealed class DangNhapForm : HopThoaiLC {
         _nho.FlatAppearance.BorderColor = gd.Mau("vien_hop", "chu");
         _nho.FlatAppearance.CheckedBackColor = gd.Mau("nhan", "chu");
 
-        _nutDangNhap = TaoNut("Đăng nhập", nhan: true, rong: 130);
+        _nutDangNhap = TaoNut("Đăng nhập", chinh: true, rong: 130);
         _nutDangNhap.Location = new Point(P(270), P(156));
         _nutDangNhap.Click += async (s, e) => await DangNhap();
 
-        _nutThoi = TaoNut("Thôi", nhan: false, rong: 90);
+        _nutThoi = TaoNut("Thôi", chinh: false, rong: 90);
         _nutThoi.Location = new Point(P(170), P(156));
         _nutThoi.DialogResult = DialogResult.Cancel;
 

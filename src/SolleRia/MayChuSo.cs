@@ -84,7 +84,7 @@ public sealed class SoKiemTep
             // Null entries are removed and the case-insensitive comparer is restored, since
             // deserialization creates a default comparer.
             s.Muc = new Dictionary<string, Dong>(
-                (s.Muc ?? new Dictionary<string, Dong>()).Where(kv => kv.Value != null),
+                (s.Muc ?? new Dictionary<string, Dong>()).Where(kv => kv.Value != null).ToDictionary(kv => kv.Key, kv => kv.Value),
                 StringComparer.OrdinalIgnoreCase);
             return s;
         }

@@ -342,7 +342,7 @@ sealed class WebNhung : Form
         ShowInTaskbar = false; MinimizeBox = false;
         WebGd gdWeb = gd.Web ?? new WebGd();
         BackColor = gd.Mau(gdWeb.MauNen, "nen_hop"); ForeColor = gd.Mau(gdWeb.MauChu, "chu_hop");
-        Font      = HopThoaiLC.TaoPhong(gd, 12);
+        Font      = HopThoaiLC.TaoPhong(gd, 12, false);
         Size = new Size(LogicalToDeviceUnits(1040), LogicalToDeviceUnits(720));
 
         _web = new Microsoft.Web.WebView2.WinForms.WebView2

@@ -369,7 +369,7 @@ public static class GhiPckNoi
         var than = File.ReadAllBytes(nk);
         // Minimum length is marker, length and hash with an empty name; an empty name is rejected
         // later.
-        if (than.Length < 4 + 2 + 8 + 12 + 32 || !than[..4].AsSpan().SequenceEqual(DauNhatKy)) return false;
+        if (than.Length < 4 + 2 + 8 + 12 + 32 || !than.AsSpan(0, 4).SequenceEqual(DauNhatKy)) return false;
         int dai = BitConverter.ToUInt16(than, 4);
         var toanKetThuc = 4 + 2 + dai + 8 + 12;
         // The length must match exactly, so trailing or truncated bytes make the journal invalid.
