@@ -94,7 +94,8 @@ namespace SolleRia
         /// Scales a 96-DPI design value to the form's current DPI, rounding to the nearest pixel.
         /// At 120 DPI, P(34) = 42.5, which rounds to 42 with banker's rounding.
         /// </summary>
-        public int P(int x) => (int)Math.Round(x * DeviceDpi / 96f);
+        public int P(int x) => (int)Math.Round(x * DpiMay / 96f);
+        private static readonly float DpiMay = Graphics.FromHwnd(IntPtr.Zero).DpiX;   // Mono WinForms không có DeviceDpi
 
         protected override void OnKeyDown(KeyEventArgs e)
         {

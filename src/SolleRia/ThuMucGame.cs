@@ -52,7 +52,7 @@ public sealed class ThuMucGame
     /// <summary>Thư mục game: thư mục chỉ định, thư mục exe hoặc thư mục cha của nó — cái nào là gốc game.</summary>
     public static string Tim(string goc, string thuMucExe)
     {
-        foreach (var d in new[] { goc, thuMucExe, string.IsNullOrEmpty(thuMucExe) ? null : Path.GetDirectoryName(thuMucExe) })
+        foreach (var d in new[] { goc, thuMucExe, string.IsNullOrEmpty(thuMucExe) ? null : Path.GetDirectoryName(thuMucExe.TrimEnd('/', '\\')) })
             if (LaGoc(d)) return Path.GetFullPath(d);
         return null;
     }
