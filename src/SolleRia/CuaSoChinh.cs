@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Text;
+
 namespace SolleRia;
 
 /// <summary>Cửa sổ chính: không viền, cỡ và nền theo gói giao diện, mỗi vùng đang bật là một điều khiển.</summary>
@@ -10,6 +13,8 @@ public sealed class CuaSoChinh : Form
     readonly List<string> _nhatKy;
     readonly TrangThaiCai _tt;
     readonly Dictionary<string, VungVe> _vung = new();
+    MayGd _may;
+    BanVa _ban;
 
     /// <summary>Gói giao diện đang vẽ cửa sổ — trang và hộp thoại dùng chung.</summary>
     public GoiGiaoDien GiaoDienHienTai => _gd;
@@ -21,6 +26,9 @@ public sealed class CuaSoChinh : Form
     {
         _ts = ts; _g = g; _gd = gd; _exe = exe; _nhatKy = tagGhim;
         _tt = TrangThaiCai.Doc(g);
+        _may = gd.MayChu.TimMay(_tt.May) ?? gd.MayChu.MayMacDinh();
+        gd.MaDangDung = _may.MaHieuLuc;
+        Game.MayChoPhep = Manifest?.Host;
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         Text = string.IsNullOrWhiteSpace(gd.CuaSo.TieuDe) ? gd.Chu("tieu_de") : gd.CuaSo.TieuDe;
@@ -43,6 +51,12 @@ public sealed class CuaSoChinh : Form
         }
         Nut("thu_nho", () => WindowState = FormWindowState.Minimized);
         Nut("dong", Close);
+        Nut("cai_dat", () => { using var f = new CaiDatDoHoaForm(gd, g); f.ShowDialog(this); });
+        Nut("nhat_ky", () => HopThoaiLC.Bao(this, gd, gd.Chu("nhat_ky"), _nhatKy.Count == 0 ? "—" : string.Join("\r\n", _nhatKy)));
+        Nut("thu_muc", MoThuMuc);
+        Nut("lien_ket", MoLienKet);
+        foreach (var id in new[] { "dang_ky", "thong_bao", "huong_dan" }) Nut(id, () => MoTrang(id));
+        Nut("nhan_qua", NhanQua);
         if (_vung.TryGetValue("vao_game", out var vao)) vao.Enabled = false;
     }
 
@@ -55,6 +69,70 @@ public sealed class CuaSoChinh : Form
         "trang_thai" or "thong_tin" or "vao_ngay" or "tien_do_tong" or "tien_do_tep" or "tin" or "may_chu" => "",
         _ => _gd.Chu(id),
     };
+
+    /// <summary>Manifest đang dùng: tham số, máy đang chọn, rồi manifest chung của gói.</summary>
+    Uri Manifest => Uri.TryCreate(_ts.Manifest ?? _may.Manifest ?? _gd.MayChu.Manifest, UriKind.Absolute, out var u) ? u : null;
+
+    /// <summary>Ghi một dòng nhật ký (trạng thái, lỗi) — nút Nhật ký hiện lại.</summary>
+    void Ghi(string dong) => _nhatKy.Add(DateTime.Now.ToString("HH:mm:ss ") + dong);
+
+    void MoThuMuc()
+    {
+        try { Process.Start(new ProcessStartInfo(_g.Goc) { UseShellExecute = true }); }
+        catch (Exception e) { Ghi("Không mở được thư mục " + _g.Goc + ": " + e.Message); }
+    }
+
+    /// <summary>Liên kết đầu của gói; trống thì gốc máy của manifest. Trang web tự vẽ nên mở nguyên trang.</summary>
+    void MoLienKet()
+    {
+        var url = _gd.LienKet.FirstOrDefault()?.Url;
+        Uri u = null;
+        if (!string.IsNullOrWhiteSpace(url)) Uri.TryCreate(url, UriKind.Absolute, out u);
+        else if (Manifest != null) u = new Uri(Manifest.GetLeftPart(UriPartial.Authority) + "/");
+        if (u == null) HopThoaiLC.Bao(this, _gd, _gd.Chu("lien_ket"), _gd.Chu("huong_dan_chua_co"));
+        else Game.MoTrangNhung(u, _gd.Chu("lien_ket"), true);
+    }
+
+    /// <summary>Trang của manifest (dang_ky, thong_bao, huong_dan), chỉ trên máy của manifest.</summary>
+    void MoTrang(string id)
+    {
+        var u = _ban?.Trang != null && _ban.Trang.TryGetValue(id, out var dd) ? KenhVa.Noi(Manifest, dd) : null;
+        if (u == null) HopThoaiLC.Bao(this, _gd, _gd.Chu(id), _gd.Chu("huong_dan_chua_co"));
+        else Game.MoTrangNhung(u, _gd.Chu(id), false);
+    }
+
+    void NhanQua()
+    {
+        try
+        {
+            using var q = new QuaTang(_ban?.Api, _gd.Ghim());
+            using var f = new NhanQuaForm(_gd, q, _tt);
+            f.ShowDialog(this);
+        }
+        catch (ArgumentException e) { Ghi(e.Message); HopThoaiLC.Bao(this, _gd, _gd.Chu("nhan_qua"), e.Message); }
+    }
+
+    /// <summary>Chọn máy chủ: nhớ máy, ghi serverlist.txt của client.</summary>
+    void ChonMay(MayGd m)
+    {
+        if (m == null || m == _may) return;
+        _may = m;
+        _gd.MaDangDung = m.MaHieuLuc;
+        _tt.May = m.MaHieuLuc;
+        try { _tt.Luu(); } catch (Exception e) { Ghi("Không lưu được máy đã chọn: " + e.Message); }
+        Game.MayChoPhep = Manifest?.Host;
+        GhiServerlist(m.PhanServerlist() ?? _ban?.MayChu);
+    }
+
+    /// <summary>element/userdata/serverlist.txt (GBK): dòng nhóm, rồi "Tên\tCổng:Địa chỉ" mỗi máy.</summary>
+    void GhiServerlist(PhanMayChu phan)
+    {
+        if (phan == null) { Ghi("Máy " + _may + " chưa có danh sách serverlist."); return; }
+        var sb = new StringBuilder(phan.Nhom ?? "").Append("\r\n");
+        foreach (var m in phan.DanhSach.Where(x => x != null)) sb.Append(m.Ten).Append('\t').Append(m.Cong).Append(':').Append(m.DiaChi).Append("\r\n");
+        try { Game.GhiTam(Path.Combine(_g.Element, "userdata", "serverlist.txt"), Encoding.GetEncoding(936).GetBytes(sb.ToString())); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Ghi("Không ghi được serverlist.txt: " + e.Message); }
+    }
 
     void Nut(string id, Action viec) { if (_vung.TryGetValue(id, out var c)) c.Click += (_, _) => viec(); }
 
@@ -70,6 +148,7 @@ public sealed class CuaSoChinh : Form
             LinkColor = _gd.Mau("canh_bao"), ActiveLinkColor = _gd.Mau("chu_nut"), LinkBehavior = LinkBehavior.HoverUnderline,
         };
         lk.Location = new Point(10, c.Height - lk.PreferredHeight - 8);
+        lk.LinkClicked += (_, _) => MoTrang("thong_bao");
         c.Controls.Add(lk);
     }
 
@@ -83,8 +162,8 @@ public sealed class CuaSoChinh : Form
             BackColor = _gd.Mau("nen_o"), ForeColor = _gd.Mau("chu"), IntegralHeight = false,
         };
         foreach (var m in _gd.MayChu.CacMay()) ds.Items.Add(m);
-        var chon = _gd.MayChu.TimMay(_tt.May) ?? _gd.MayChu.MayMacDinh();
-        ds.SelectedIndex = ds.Items.IndexOf(chon);
+        ds.SelectedIndex = ds.Items.IndexOf(_may);
+        ds.SelectedIndexChanged += (_, _) => ChonMay(ds.SelectedItem as MayGd);
         c.Controls.Add(ds);
     }
 }
