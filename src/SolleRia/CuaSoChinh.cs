@@ -15,6 +15,11 @@ public sealed class CuaSoChinh : Form
     readonly Dictionary<string, VungVe> _vung = new();
     MayGd _may;
     BanVa _ban;
+    HttpClient _http;
+    Uri _manifest;
+    CancellationTokenSource _huy;
+    /// <summary>Việc của nút VÀO GAME lúc này (vào game, tải, cập nhật, thử lại, dừng).</summary>
+    Func<Task> _viecNut;
 
     /// <summary>Gói giao diện đang vẽ cửa sổ — trang và hộp thoại dùng chung.</summary>
     public GoiGiaoDien GiaoDienHienTai => _gd;
@@ -57,7 +62,290 @@ public sealed class CuaSoChinh : Form
         Nut("lien_ket", MoLienKet);
         foreach (var id in new[] { "dang_ky", "thong_bao", "huong_dan" }) Nut(id, () => MoTrang(id));
         Nut("nhan_qua", NhanQua);
-        if (_vung.TryGetValue("vao_game", out var vao)) vao.Enabled = false;
+        Nut("sua_loi", () => _ = SuaLoi());
+        Nut("vao_game", () => _ = _viecNut?.Invoke());
+        Nut("vao_ngay", () => _ = VaoGame());
+        if (_vung.TryGetValue("vao_ngay", out var ngay)) { ngay.Visible = false; ngay.Cursor = Cursors.Hand; }
+        NutVao("dang_kiem", null);
+        Load += (_, _) => _ = KiemTra();
+        FormClosed += (_, _) => { _huy?.Cancel(); _http?.Dispose(); };
+    }
+
+    // ── Kiểm tra: trạng thái máy chủ, bản ký, tự cập nhật, rồi tải / cập nhật / vào game ──
+
+    VungVe V(string id) => _vung.TryGetValue(id, out var c) ? c : null;
+
+    /// <summary>Dòng trạng thái (và dòng thông tin), ghi cả vào nhật ký.</summary>
+    void TrangThai(string chu, string thongTin = "")
+    {
+        if (V("trang_thai") is { } t) t.Text = chu;
+        if (V("thong_tin") is { } i) i.Text = thongTin ?? "";
+        Ghi(chu + (string.IsNullOrEmpty(thongTin) ? "" : " — " + thongTin));
+    }
+
+    /// <summary>Nút VÀO GAME: chữ theo khoá, việc null thì tắt.</summary>
+    void NutVao(string khoa, Func<Task> viec)
+    {
+        _viecNut = viec;
+        if (V("vao_game") is { } n) { n.Text = _gd.Chu(khoa); n.Enabled = viec != null; }
+    }
+
+    void ThuLai(string loi)
+    {
+        TrangThai(loi);
+        NutVao("thu_lai", KiemTra);
+    }
+
+    int BanClient => ThuMucGame.LaGoc(_g.Goc) ? _tt.PhienBanClient : 0;
+
+    void HienBanClient()
+    {
+        if (V("phien_ban_client") is { } c)
+            c.Text = ThuMucGame.LaGoc(_g.Goc) && _tt.PhienBanClient > 0 ? _gd.Chu("phien_ban_client", _tt.PhienBanClient) : _gd.Chu("chua_co_client");
+    }
+
+    async Task KiemTra()
+    {
+        _huy?.Cancel();
+        var huy = (_huy = new CancellationTokenSource()).Token;
+        if (V("vao_ngay") is { } ngay) ngay.Visible = false;
+        NutVao("dang_kiem", null);
+        TrangThai(_gd.Chu("dang_ket_noi"));
+        HienBanClient();
+        _manifest = Manifest;
+        Game.MayChoPhep = _manifest?.Host;
+        var ghim = _gd.GhimCua(_may, out var loi);
+        BanVa ban = null;
+        if (_manifest == null) loi ??= "Gói giao diện chưa khai manifest.";
+        else if (ghim != null)
+        {
+            _http?.Dispose();
+            _http = KenhVa.TaoHttp(ghim, null);
+            ChuKyPhatHanh.DangKy(_http, ghim);
+            ChuKyPhatHanh.GanMoc(_http, _tt.MocKy, so => { _tt.MocKy = so; try { _tt.Luu(); } catch (Exception) { } });
+            TrangThaiMay may = null;
+            try
+            {
+                var dia = string.IsNullOrWhiteSpace(_may.TrangThai) ? KenhVa.Noi(_manifest, "trang-thai.json") : KenhVa.Noi(_manifest, _may.TrangThai);
+                if (dia != null) may = await KenhVa.DocJson<TrangThaiMay>(_http, dia, huy, 10);
+            }
+            catch (Exception e) when (!huy.IsCancellationRequested) { Ghi("Không đọc được trạng thái máy chủ: " + e.Message); }
+            if (huy.IsCancellationRequested) return;
+            if (may?.TrangThai is "bao_tri" or "tat")
+            {
+                TrangThai(_gd.Chu(may.TrangThai), may.ThongBao);
+                NutVao("thu_lai", KiemTra);
+                return;
+            }
+            try { ban = await ChuKyPhatHanh.Doc(_http, _manifest, huy); }
+            catch (Exception e) when (!huy.IsCancellationRequested) { loi = e.Message; }
+            if (huy.IsCancellationRequested) return;
+        }
+        if (ban == null) { await MatMayCapNhat(loi, huy); return; }
+        _ban = ban;
+        if (V("tin") is { } tin) tin.Text = string.Join("\r\n", ban.Tin ?? new());
+
+        try
+        {
+            if (await TuCapNhatNeuCo(ban, huy)) return;
+            if (!ThuMucGame.LaGoc(_g.Goc)) await ChuaCoGame(ban, huy);
+            else if (_tt.PhienBanClient >= ban.PhienBan) SanSang(_gd.Chu("san_sang"));
+            else
+            {
+                TrangThai(_gd.Chu(ban.BatBuoc ? "bat_buoc" : "co_cap_nhat", ban.PhienBan));
+                NutVao("cap_nhat", () => CapNhat(ban));
+                if (V("vao_ngay") is { } n) { n.Visible = !ban.BatBuoc; n.Text = _gd.Chu("vao_ngay"); }
+            }
+        }
+        catch (Exception e) when (!huy.IsCancellationRequested) { ThuLai(e.Message); }
+    }
+
+    /// <summary>Không có bản ký: có client thì thử máy chủ game để vẫn vào được; chưa có thì chỉ thử lại.</summary>
+    async Task MatMayCapNhat(string loi, CancellationToken huy)
+    {
+        Ghi("Không nhận được bản phát hành: " + loi);
+        if (!ThuMucGame.LaGoc(_g.Goc)) { ThuLai(_gd.Chu("khong_tai_duoc")); return; }
+        TrangThai(_gd.Chu("dang_thu_may_game"));
+        var may = KiemMang.MayGame(_g, _manifest?.Host);
+        var kq = await KiemMang.ThuTcp(may.Key, may.Value);
+        if (huy.IsCancellationRequested) return;
+        if (kq.Ok) SanSang(_gd.Chu("mat_may_cap_nhat", _tt.PhienBanClient));
+        else { Ghi(kq.May + ": " + kq.ChiTiet); ThuLai(_gd.Chu(KiemMang.KhoaCau(kq.Loai))); }
+    }
+
+    void SanSang(string chu)
+    {
+        TrangThai(chu);
+        NutVao("vao_game", VaoGame);
+    }
+
+    /// <summary>Động cơ và gói giao diện mới hơn thì tải về rồi mở lại launcher.</summary>
+    async Task<bool> TuCapNhatNeuCo(BanVa ban, CancellationToken huy)
+    {
+        bool doi = false;
+        if (TuCapNhat.CanCapNhat(ban.Launcher?.DongCo, BanLauncher))
+            doi |= await TuCapNhat.CapNhatDongCo(_http, _manifest, ban.Launcher.DongCo, _exe, huy) > 0;
+        if (TuCapNhat.CanCapNhat(ban.Launcher?.GiaoDien, _gd.PhienBan))
+            doi |= await TuCapNhat.CapNhatGiaoDien(_http, _manifest, ban.Launcher.GiaoDien, Path.Combine(_g.ThuMucLauncher, "giao-dien"), huy);
+        if (!doi) return false;
+        Ghi("Đã cập nhật launcher — mở lại.");
+        Process.Start(new ProcessStartInfo(_exe, _ts.DongKhoiDongLai()) { UseShellExecute = false });
+        Close();
+        return true;
+    }
+
+    /// <summary>Chưa có client: đọc bộ cài đã ký, báo dung lượng, nút TẢI GAME.</summary>
+    async Task ChuaCoGame(BanVa ban, CancellationToken huy)
+    {
+        var dd = await ChuKyPhatHanh.DocBoCai(_http, _manifest, huy);
+        if (!dd.SanSang) { ThuLai(_gd.Chu("chua_mo_bo_cai")); return; }
+        var bo = new BoTaiGame(_g, _http, KenhVa.Noi(_manifest, string.IsNullOrWhiteSpace(ban.BoCai) ? "/va/day-du.json" : ban.BoCai));
+        var can = BoCapNhat.KichChu(bo.CanTrong(dd));
+        TrangThai(File.Exists(_g.TepCaiDo) ? _gd.Chu("tai_tiep", can)
+            : string.Format(_gd.Chu("chua_co_game"), BoCapNhat.KichChu(dd.Tep.Where(m => !m.LaPck).Sum(m => m.KichThuocNen > 0 ? m.KichThuocNen : m.KichThuoc)), can));
+        NutVao("tai_game", () => Lam(async h =>
+        {
+            Game.GhiTam(_g.TepCaiDo, []);
+            bo.TienDo += BaoTienDo;
+            var (kq, dd2) = await bo.Chay(dd, CheDoTai.Cai, h);
+            if (!kq.Xong) return kq;
+            _tt.DaCaiClient(dd2.PhienBan, dd2.TenBan);
+            _tt.Luu();
+            BoCapNhat.GhiBanClient(_g, dd2.PhienBan);
+            TrangThai(_gd.Chu("tai_xong", dd2.PhienBan));
+            return kq;
+        }));
+    }
+
+    BoCapNhat BoCapNhatMoi()
+    {
+        var bo = new BoCapNhat(_g, _http, _manifest) { XinKhoa = (so, h) => XinKhoaDuLieu(so, "cap_nhat", h) };
+        bo.TienDo += BaoTienDo;
+        return bo;
+    }
+
+    Task CapNhat(BanVa ban) => Lam(async h =>
+    {
+        var kq = await BoCapNhatMoi().CapNhatLen(ban, _tt, h);
+        if (kq.Xong) TrangThai(_gd.Chu("cap_nhat_xong", ban.PhienBan));
+        return kq;
+    });
+
+    /// <summary>Sửa lỗi: đối chiếu mọi mục của bản, tải lại mục hỏng; báo số tệp.</summary>
+    async Task SuaLoi()
+    {
+        if (_ban == null || _http == null) { HopThoaiLC.Bao(this, _gd, _gd.Chu("sua_loi"), _gd.Chu("khong_tai_duoc")); return; }
+        KetQuaCapNhat kq = null;
+        await Lam(async h => kq = await BoCapNhatMoi().SuaLoi(_ban, _tt, h));
+        if (kq != null)
+            HopThoaiLC.Bao(this, _gd, _gd.Chu("sua_loi"), "Đã sửa " + kq.DaAp + " tệp, " + kq.DungSan + " tệp còn nguyên, tải " + kq.DaTai
+                + " tệp (" + BoCapNhat.KichChu(kq.ByteTai) + "), xoá " + kq.DaXoa + " tệp." + (kq.Xong ? "" : "\r\n" + string.Join("\r\n", kq.Loi)));
+    }
+
+    /// <summary>Chạy một việc dài: nút thành DỪNG (huỷ việc); xong thì kiểm lại, lỗi thì báo và THỬ LẠI.</summary>
+    async Task Lam(Func<CancellationToken, Task<KetQuaCapNhat>> viec)
+    {
+        _huy?.Cancel();
+        var cts = _huy = new CancellationTokenSource();
+        NutVao("dung", () => { cts.Cancel(); return Task.CompletedTask; });
+        if (V("vao_ngay") is { } ngay) ngay.Visible = false;
+        try
+        {
+            var kq = await viec(cts.Token);
+            if (IsDisposed) return;
+            if (kq.Xong) { HienBanClient(); await KiemTra(); return; }
+            foreach (var l in kq.Loi) Ghi(l);
+            ThuLai(kq.Loi[0]);
+        }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested) { if (!IsDisposed) ThuLai("Đã dừng."); }
+        catch (Exception e) { if (!IsDisposed) ThuLai(e.Message); }
+    }
+
+    /// <summary>Tiến độ từ luồng tải: thanh tổng, thanh phụ và dòng thông tin.</summary>
+    void BaoTienDo(TienDo t)
+    {
+        if (IsDisposed || !IsHandleCreated) return;
+        BeginInvoke((Action)(() =>
+        {
+            if (V("tien_do_tong") is { } a) a.PhanTram = t.PhanTram;
+            if (V("tien_do_tep") is { } b) b.PhanTram = t.PhanTramPhu;
+            if (V("thong_tin") is { } i)
+                i.Text = (t.Viec == null ? "" : t.Viec + " · ") + (t.LaTai ? string.Format(_gd.Chu("da_tai"), BoCapNhat.KichChu(t.DaByte), BoCapNhat.KichChu(t.TongByte))
+                    : _gd.Chu("tien_do_tren_may", (int)(t.PhanTram * 100)));
+        }));
+    }
+
+    // ── Vào game: tệp bảo vệ, khoá dữ liệu, rồi chạy client ──
+
+    string TepCfg => Path.Combine(_g.Element, "bao-ve.cfg");
+    string TepVe => Path.Combine(_g.Element, "ve-du-lieu.dat");
+    Uri Api => Uri.TryCreate(_ban?.Api, UriKind.Absolute, out var u) ? u : null;
+
+    async Task VaoGame()
+    {
+        var hong = SoatDrm.TepHong(_g);
+        if (hong.Count > 0)
+        {
+            Ghi("Tệp bảo vệ hỏng hoặc thiếu: " + string.Join(", ", hong));
+            if (_ban == null || _http == null) { TrangThai(_gd.Chu("can_mang_xac_thuc")); return; }
+            KetQuaCapNhat kq = null;
+            await Lam(async h => kq = await BoCapNhatMoi().TaiLaiDrm(_ban, _tt, hong, h));
+            if (kq == null || !kq.Xong) return;
+        }
+        if (KiemMang.DemHetHan(_g))
+        {
+            var cfg = BoCapNhat.DocCfgDrm(File.ReadAllLines(TepCfg));
+            if (_http == null || Api == null || !VeDrm.DuocGhiTu(TepCfg, Api)) { TrangThai(_gd.Chu("can_mang_xac_thuc")); return; }
+            NutVao("dang_kiem", null);
+            try
+            {
+                var khoa = await XinKhoaDuLieu(cfg.KhoaSo, "vao_game", CancellationToken.None);
+                File.WriteAllBytes(Path.Combine(_g.Element, "kd-" + cfg.KhoaSo.ToString("x") + ".bin"), khoa);
+            }
+            catch (LoiApi e)
+            {
+                Ghi(e.Ma + ": " + e.Message);
+                TrangThai(e.Ma == "mang" ? _gd.Chu("can_mang_xac_thuc") : KiemMang.DungDemKhi429(e.Ma) ? _gd.Chu("qua_nhieu_lan") : e.Message);
+                NutVao("vao_game", VaoGame);
+                return;
+            }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+            {
+                Ghi(e.Message);
+                TrangThai(_gd.Chu("can_mang_xac_thuc"));
+                NutVao("vao_game", VaoGame);
+                return;
+            }
+        }
+        try
+        {
+            Process.Start(new ProcessStartInfo(Path.Combine(_g.Element, "elementclient.exe"), "startbypatcher")
+            { UseShellExecute = false, WorkingDirectory = _g.Element });
+        }
+        catch (Exception e) { ThuLai("Không mở được game: " + e.Message); return; }
+        Ghi("Đã mở game.");
+        if (_gd.CuaSo.DongKhiVaoGame) Close();
+        else SanSang(_gd.Chu("san_sang"));
+    }
+
+    /// <summary>Xin khoá dữ liệu qua vé tài khoản; máy chủ đòi đăng nhập thì mở hộp đăng nhập rồi xin vé.</summary>
+    async Task<byte[]> XinKhoaDuLieu(int khoaSo, string suKien, CancellationToken huy)
+    {
+        var nguon = VeDrm.NguonKhoa(TepCfg);
+        if (nguon == null || Api == null || !VeDrm.DuocGhiTu(TepCfg, Api)) return null;
+        var veCo = File.Exists(TepVe) ? File.ReadAllText(TepVe) : null;
+        return await VeTaiKhoan.XinKhoa(_http, Api, nguon, MaMay.Lay(), khoaSo, suKien, BanLauncher, _tt.PhienBanClient, veCo,
+            () => (Task<string>)Invoke((Func<Task<string>>)LayVe), ve => File.WriteAllText(TepVe, ve), huy);
+    }
+
+    /// <summary>Đăng nhập tài khoản game (trên luồng giao diện) rồi xin vé cho máy này.</summary>
+    async Task<string> LayVe()
+    {
+        using var q = new QuaTang(_ban.Api, _gd.Ghim());
+        using (var f = new DangNhapForm(_gd, q, _tt))
+            if (f.ShowDialog(this) != DialogResult.OK) return null;
+        try { return await q.XinVe(MaMay.Lay()); }
+        finally { await q.DangXuat(); }
     }
 
     /// <summary>Chữ ban đầu của vùng.</summary>
