@@ -1,0 +1,62 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace SolleRia.Tests;
+
+/// <summary>Lần kiểm của cửa sổ chính với máy chủ giả: trạng thái máy chủ đọc trước, bản ký của máy giả bị từ chối, rồi đường không mạng.</summary>
+public class KiemTraTests
+{
+    static void Cho(Func<bool> dk)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!dk())
+        {
+            Application.DoEvents(); Thread.Sleep(20);
+            if (sw.ElapsedMilliseconds > 30000) throw new TimeoutException();
+        }
+    }
+
+    [Fact]
+    public void KiemTra_BaoTri_TuChoiBanKy_MatMay()
+    {
+        using var may = new MayGia();
+        may.TaoBan(MayGia.TaoGame(TroGiup.ThuMucTam()));
+        var tmGd = TroGiup.ThuMucTam();
+        var goi = GoiGiaoDien.MacDinh();
+        goi.MayChu.Manifest = may.Manifest.AbsoluteUri;
+        File.WriteAllBytes(Path.Combine(tmGd, GoiGiaoDien.TenTep), goi.Json());
+        File.Copy(Path.Combine(may.DuLieu, "ca.crt"), Path.Combine(tmGd, "ca.crt"));
+        var g = new ThuMucGame(MayGia.TaoGame(TroGiup.ThuMucTam()));
+        File.WriteAllText(may.Web("trang-thai.json"), "{\"trang_thai\":\"bao_tri\",\"thong_bao\":\"Bảo trì tới 10 giờ\"}");
+
+        var nhatKy = new List<string>();
+        var gd = GoiGiaoDien.DocThuMuc(tmGd);
+        using var cs = new CuaSoChinh(ThamSo.Doc([]), g, gd, KhoiDongTests.Exe, nhatKy);
+        var vung = cs.Controls.OfType<VungVe>().ToDictionary(c => c.Vung.Id);
+        cs.Show();
+        Cho(() => vung["trang_thai"].Text == gd.Chu("bao_tri"));
+        Assert.Equal("Bảo trì tới 10 giờ", vung["thong_tin"].Text);
+        Assert.Equal(gd.Chu("thu_lai"), vung["vao_game"].Text);
+
+        // Hết bảo trì: bản ký của máy giả không qua khoá nhúng → thử máy chủ game (đang nghe) → vẫn vào được.
+        File.Delete(may.Web("trang-thai.json"));
+        var nghe = new TcpListener(IPAddress.Loopback, 0); nghe.Start();
+        Directory.CreateDirectory(Path.Combine(g.Element, "userdata"));
+        File.WriteAllText(Game.TepDangChon(g), "[Server]\r\nCurrentServerAddress = " + ((IPEndPoint)nghe.LocalEndpoint).Port + ":127.0.0.1\r\n");
+        CuaSoChinhTests.Bam(vung["vao_game"]);
+        Cho(() => vung["vao_game"].Text == gd.Chu("vao_game"));
+        nghe.Stop();
+        Assert.Equal(gd.Chu("mat_may_cap_nhat", 0), vung["trang_thai"].Text);
+        Assert.True(vung["vao_game"].Enabled);
+        Assert.Contains(nhatKy, d => d.Contains("chữ ký"));
+
+        // Không có máy chủ nào, chưa có client → chưa tải được, nút THỬ LẠI.
+        var dong = new TcpListener(IPAddress.Loopback, 0); dong.Start(); var cong = ((IPEndPoint)dong.LocalEndpoint).Port; dong.Stop();
+        using var cs2 = new CuaSoChinh(ThamSo.Doc(["--manifest", "https://127.0.0.1:" + cong + "/va/manifest.json"]), new ThuMucGame(TroGiup.ThuMucTam()), gd, KhoiDongTests.Exe, []);
+        var vung2 = cs2.Controls.OfType<VungVe>().ToDictionary(c => c.Vung.Id);
+        cs2.Show();
+        Cho(() => vung2["vao_game"].Text == gd.Chu("thu_lai"));
+        Assert.Equal(gd.Chu("khong_tai_duoc"), vung2["trang_thai"].Text);
+    }
+}
