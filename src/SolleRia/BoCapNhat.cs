@@ -562,7 +562,7 @@ public sealed class BoCapNhat
         var goc = new[] { g.Goc, g.Element, Path.Combine(g.Goc, "patcher"), g.ThuMucLauncher };
         // The walk climbs up removing empty folders but stops at the game root, element, patcher
         // or the launcher folder, and never leaves g.Goc.
-        while (!string.IsNullOrEmpty(d) && d.StartsWith(g.Goc + "\\", StringComparison.OrdinalIgnoreCase)
+        while (!string.IsNullOrEmpty(d) && d.StartsWith(g.Goc + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                && !goc.Any(c => string.Equals(c.TrimEnd('\\'), d.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)))
         {
             try { if (!Directory.Exists(d) || Directory.EnumerateFileSystemEntries(d).Any()) break; Directory.Delete(d); }

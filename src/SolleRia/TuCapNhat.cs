@@ -82,7 +82,7 @@ public static class GoiDaVa
         // Requiring the trailing separator rejects sibling folders whose names only start with the
         // game root, such as "Game2" beside "Game"; a file equal to the root itself also gives
         // null.
-        if (!f.StartsWith(g.Goc + "\\", StringComparison.OrdinalIgnoreCase)) return null;
+        if (!f.StartsWith(g.Goc + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
         // Example: root "C:\G" and file "C:\G\Data\A.PCK" give the key "data/a.pck", so the same
         // file always maps to one key whatever its casing or separator.
         return f.Substring(g.Goc.Length + 1).Replace('\\', '/').ToLowerInvariant();

@@ -117,7 +117,8 @@ public class CapNhatTests
     {
         using var may = new MayGia();
         var v1 = MayGia.TaoGame(TroGiup.ThuMucTam());
-        File.WriteAllText(Path.Combine(v1, "element", "cu.txt"), "se bi xoa");
+        Directory.CreateDirectory(Path.Combine(v1, "element", "con"));
+        File.WriteAllText(Path.Combine(v1, "element", "con", "cu.txt"), "se bi xoa");
         may.TaoBan(v1);
         var g = new ThuMucGame(TroGiup.ThuMucTam());
         Chep(v1, g.Goc);
@@ -133,7 +134,8 @@ public class CapNhatTests
         Assert.True(kq.Xong, string.Join("\n", kq.Loi));
         Assert.Equal((3, 1), (kq.DaAp, kq.DaXoa));
         Assert.Equal("du lieu 2", File.ReadAllText(Path.Combine(g.Element, "a.txt")));
-        Assert.False(File.Exists(Path.Combine(g.Element, "cu.txt")));
+        Assert.False(Directory.Exists(Path.Combine(g.Element, "con")));          // xoá xong dọn thư mục rỗng
+        Assert.True(GoiDaVa.Doc(g).ContainsKey("element/data.pck"));             // dấu vết gói vừa ghi
         var goi = GoiPck.Mo(Path.Combine(g.Element, "data.pck"));
         Assert.Equal("muc b v2", System.Text.Encoding.UTF8.GetString(goi.DocKiem(goi.Tim("b.txt")!)));
         Assert.Equal("muc c moi", System.Text.Encoding.UTF8.GetString(goi.DocKiem(goi.Tim("c.txt")!)));

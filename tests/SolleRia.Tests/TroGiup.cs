@@ -1,6 +1,9 @@
 using System.Text;
 using NpcEditor.DuLieu;
 
+// WinForms của Mono không chịu nhiều luồng giao diện cùng lúc: chạy test lần lượt.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SolleRia.Tests;
 
 /// <summary>Dữ liệu thử do test tự dựng: thư mục tạm, gói .pck.</summary>
