@@ -28,8 +28,8 @@ static class MayWeb
         b.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, int.Parse(cong), l => l.UseHttps(cc)));
         var app = b.Build();
         app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(web), ServeUnknownFileTypes = true });
-        app.MapMethods("/va/api", ["GET", "POST"], Api);
-        app.MapPost("/va/khoa-du-lieu", KhoaDuLieu);
+        app.MapMethods("/va/api", ["GET", "POST"], (Func<HttpContext, Task<IResult>>)Api);
+        app.MapPost("/va/khoa-du-lieu", (Func<HttpContext, Task<IResult>>)KhoaDuLieu);
         app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine("san-sang https://127.0.0.1:" + cong));
         await app.RunAsync();
         return 0;

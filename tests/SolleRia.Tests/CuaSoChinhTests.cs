@@ -43,7 +43,7 @@ public class CuaSoChinhTests
     }
 
     [Fact]
-    public void ChonMay_NhoMayVaGhiServerlist()
+    public void ChonMay_NhoMayVaGhiServerlist() => TroGiup.GiaoDien(() =>
     {
         var g = new ThuMucGame(TroGiup.ThuMucTam());
         var nhatKy = new List<string>();
@@ -64,11 +64,11 @@ public class CuaSoChinhTests
         Assert.Equal("sai-gon", TrangThaiCai.Doc(g).May);
         using var cs2 = new CuaSoChinh(ThamSo.Doc([]), g, GoiHaiMay(), KhoiDongTests.Exe, []);
         Assert.Equal("Sài Gòn", Vung(cs2)["may_chu"].Controls.OfType<ListBox>().Single().SelectedItem!.ToString());
-    }
+    });
 
     /// <summary>Liên kết ngoài: địa chỉ của gói, trống thì gốc máy manifest, mở nguyên trang; trang chưa có thì báo.</summary>
     [Fact]
-    public void Trang_DiaChiVaChuaCo()
+    public void Trang_DiaChiVaChuaCo() => TroGiup.GiaoDien(() =>
     {
         var mo = new List<(Uri U, bool Nguyen)>();
         var cu = Game.MoTrangNhung;
@@ -87,11 +87,11 @@ public class CuaSoChinhTests
             Assert.Equal(2, mo.Count);
         }
         finally { Game.MoTrangNhung = cu; }
-    }
+    });
 
     /// <summary>Hộp cài đặt đồ họa: mẫu Cao rồi Lưu ghi [Video]; độ phân giải không nhỏ hơn màn hình ở chế độ cửa sổ thì hỏi trước.</summary>
     [Fact]
-    public void CaiDatDoHoa_LuuVaHoiDoPhanGiai()
+    public void CaiDatDoHoa_LuuVaHoiDoPhanGiai() => TroGiup.GiaoDien(() =>
     {
         var g = new ThuMucGame(TroGiup.ThuMucTam());
         var man = Screen.PrimaryScreen!.Bounds.Size;
@@ -113,5 +113,5 @@ public class CuaSoChinhTests
         Assert.Equal("0", ini["TexDetail"]);
         Assert.Equal(man.Width.ToString(), ini["RenderWid"]);
         Assert.Equal("b", DoHoa.DocMucIni(DoHoa.TepGame(g), "Khac")["a"]);
-    }
+    });
 }

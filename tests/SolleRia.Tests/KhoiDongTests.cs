@@ -89,7 +89,7 @@ public class KhoiDongTests
 
     /// <summary>Cửa sổ chính: cỡ theo gói, mỗi vùng đang bật một điều khiển ở đúng chỗ, vùng tắt không dựng.</summary>
     [Fact]
-    public void CuaSoChinh_DungTheoGoi()
+    public void CuaSoChinh_DungTheoGoi() => TroGiup.GiaoDien(() =>
     {
         var gd = GoiGiaoDien.MacDinh();
         gd.TinhNang["nhan_qua"] = false;
@@ -105,5 +105,5 @@ public class KhoiDongTests
         Assert.Equal(new Rectangle(640, 404, 196, 88), vung["vao_game"].Bounds);
         Assert.Equal("Client: chưa có", vung["phien_ban_client"].Text);
         Assert.Equal("Launcher: v" + typeof(GoiGiaoDien).Assembly.GetName().Version.Major, vung["phien_ban_launcher"].Text);
-    }
+    });
 }

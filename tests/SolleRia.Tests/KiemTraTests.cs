@@ -13,12 +13,12 @@ public class KiemTraTests
         while (!dk())
         {
             Application.DoEvents(); Thread.Sleep(20);
-            if (sw.ElapsedMilliseconds > 30000) throw new TimeoutException();
+            if (sw.ElapsedMilliseconds > 30000) throw new TimeoutException(string.Join(" / ", Application.OpenForms.Cast<Form>().SelectMany(f => CuaSoChinhTests.TatCa(f)).Select(c => c.Text).Where(t => t.Length > 0)));
         }
     }
 
     [Fact]
-    public void KiemTra_BaoTri_TuChoiBanKy_MatMay()
+    public void KiemTra_BaoTri_TuChoiBanKy_MatMay() => TroGiup.GiaoDien(() =>
     {
         using var may = new MayGia();
         may.TaoBan(MayGia.TaoGame(TroGiup.ThuMucTam()));
@@ -58,5 +58,5 @@ public class KiemTraTests
         cs2.Show();
         Cho(() => vung2["vao_game"].Text == gd.Chu("thu_lai"));
         Assert.Equal(gd.Chu("khong_tai_duoc"), vung2["trang_thai"].Text);
-    }
+    });
 }

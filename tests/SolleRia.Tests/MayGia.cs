@@ -45,6 +45,20 @@ sealed class MayGia : IDisposable
         => Lenh([.. new[] { "tao-ban", game, DuLieu, "--dia-chi", "https://127.0.0.1:" + Cong },
                  .. khoaRieng ? [] : new[] { "--khoa", Path.Combine(DuLieu, "khoa-thu.xml") }, .. them]);
 
+    /// <summary>Tài khoản và mã quà của máy giả.</summary>
+    public MayGia CoTaiKhoan()
+    {
+        File.WriteAllText(Path.Combine(DuLieu, "tai-khoan.json"),
+            "[{\"tai_khoan\":\"an\",\"mat_khau\":\"mk1\",\"nhan_vat\":[{\"id\":11,\"ten\":\"Kiếm Khách\"},{\"id\":12,\"ten\":\"Đao Khách\"}]},"
+            + "{\"tai_khoan\":\"binh\",\"mat_khau\":\"mk2\",\"khoa\":true,\"nhan_vat\":[{\"id\":21,\"ten\":\"B\"}]}]");
+        File.WriteAllText(Path.Combine(DuLieu, "ma-qua.json"),
+            "[{\"ma\":\"KHAITRUONG\",\"vat_pham\":[{\"ten\":\"Bánh chưng\",\"so_luong\":5}],\"luot\":10},"
+            + "{\"ma\":\"CU\",\"het_han\":\"2020-01-01T00:00:00Z\"},{\"ma\":\"SAU\",\"tu\":\"2099-01-01T00:00:00Z\"}]");
+        return this;
+    }
+
+    public string Api => "https://127.0.0.1:" + Cong + "/va/api";
+
     public string Web(string rel) => Path.Combine(DuLieu, "web", "va", rel);
     public Uri Manifest => new("https://127.0.0.1:" + Cong + "/va/manifest.json");
     public Uri DayDu => new("https://127.0.0.1:" + Cong + "/va/day-du.json");

@@ -11,6 +11,32 @@ static class TroGiup
 {
     static TroGiup() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> ViecGiaoDien = new();
+
+    /// <summary>Chạy việc trên MỘT luồng giao diện chung: WinForms của Mono gửi mọi await của form về luồng
+    /// đầu tiên dựng điều khiển, còn xunit chạy mỗi test trên một luồng tuỳ ý.</summary>
+    public static void GiaoDien(Action viec)
+    {
+        lock (ViecGiaoDien)
+            if (_luong == null)
+            {
+                _luong = new Thread(() => { foreach (var v in ViecGiaoDien.GetConsumingEnumerable()) v(); }) { IsBackground = true };
+                _luong.SetApartmentState(ApartmentState.STA);
+                _luong.Start();
+            }
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? loi = null;
+        using var xong = new ManualResetEventSlim();
+        ViecGiaoDien.Add(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+            try { viec(); } catch (Exception e) { loi = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e); }
+            finally { xong.Set(); }
+        });
+        xong.Wait();
+        loi?.Throw();
+    }
+    static Thread? _luong;
+
     public static string ThuMucTam()
     {
         var d = Path.Combine(Path.GetTempPath(), "lc-test-" + Guid.NewGuid().ToString("N"));
