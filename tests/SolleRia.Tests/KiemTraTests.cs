@@ -51,6 +51,14 @@ public class KiemTraTests
         Assert.True(vung["vao_game"].Enabled);
         Assert.Contains(nhatKy, d => d.Contains("chữ ký"));
 
+        // Vào game: client giả chạy "startbypatcher" trong element/, launcher đóng theo gói.
+        var client = Path.Combine(MayGia.ThuMucStub("ElementClientGia", "net48"), "elementclient.exe");
+        File.Copy(client, Path.Combine(g.Element, "elementclient.exe"), true);
+        CuaSoChinhTests.Bam(vung["vao_game"]);
+        var ghi = Path.Combine(g.Element, "elementclient-chay.txt");
+        Cho(() => cs.IsDisposed && File.Exists(ghi));
+        Assert.Equal(g.Element + " | startbypatcher", File.ReadAllText(ghi).Trim());
+
         // Không có máy chủ nào, chưa có client → chưa tải được, nút THỬ LẠI.
         var dong = new TcpListener(IPAddress.Loopback, 0); dong.Start(); var cong = ((IPEndPoint)dong.LocalEndpoint).Port; dong.Stop();
         using var cs2 = new CuaSoChinh(ThamSo.Doc(["--manifest", "https://127.0.0.1:" + cong + "/va/manifest.json"]), new ThuMucGame(TroGiup.ThuMucTam()), gd, KhoiDongTests.Exe, []);
@@ -58,5 +66,18 @@ public class KiemTraTests
         cs2.Show();
         Cho(() => vung2["vao_game"].Text == gd.Chu("thu_lai"));
         Assert.Equal(gd.Chu("khong_tai_duoc"), vung2["trang_thai"].Text);
+
+        // Client có bảo vệ mà khoá dữ liệu đã hết hạn, không có bản ký để xin khoá → cần mạng để xác thực, không mở game.
+        var g3 = new ThuMucGame(MayGia.TaoGame(TroGiup.ThuMucTam()));
+        File.WriteAllText(Path.Combine(g3.Element, "bao-ve.cfg"), "may_chu=https://127.0.0.1:" + may.Cong + "/\nkhoa_so=2\n");
+        var nghe3 = new TcpListener(IPAddress.Loopback, KiemMang.CongGame); nghe3.Start();   // nguồn trong bao-ve.cfg dùng cổng game
+        using var cs3 = new CuaSoChinh(ThamSo.Doc([]), g3, gd, KhoiDongTests.Exe, []);
+        var vung3 = cs3.Controls.OfType<VungVe>().ToDictionary(c => c.Vung.Id);
+        cs3.Show();
+        Cho(() => vung3["vao_game"].Text == gd.Chu("vao_game"));
+        CuaSoChinhTests.Bam(vung3["vao_game"]);
+        Cho(() => vung3["trang_thai"].Text == gd.Chu("can_mang_xac_thuc"));
+        nghe3.Stop();
+        Assert.False(cs3.IsDisposed);
     });
 }

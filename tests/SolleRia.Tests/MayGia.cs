@@ -8,8 +8,10 @@ namespace SolleRia.Tests;
 /// <summary>Chạy máy chủ giả (stubs/MayChuGia) trên 127.0.0.1 với thư mục dữ liệu riêng và khoá ký thử.</summary>
 sealed class MayGia : IDisposable
 {
-    static readonly string Dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..",
-        "stubs", "MayChuGia", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name, "net10.0", "MayChuGia.dll"));
+    /// <summary>Thư mục dựng của một dự án trong stubs/, cùng cấu hình với test.</summary>
+    public static string ThuMucStub(string ten, string khung) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..",
+        "stubs", ten, "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name, khung));
+    static readonly string Dll = Path.Combine(ThuMucStub("MayChuGia", "net10.0"), "MayChuGia.dll");
     public static readonly RSA KhoaThu = RSA.Create(2048);
     public static readonly string PemThu = TroGiup.PemCongKhai(KhoaThu);
 
