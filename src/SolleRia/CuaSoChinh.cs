@@ -48,7 +48,7 @@ public sealed class CuaSoChinh : Form
         {
             if (!gd.Bat(GoiGiaoDien.TinhNangCua(v.Id)) || _vung.ContainsKey(v.Id ?? "")) continue;
             var c = new VungVe(gd, v) { Bounds = new Rectangle(v.X, v.Y, v.Rong, v.Cao), Text = ChuDau(v.Id) };
-            if (v.Loai != "nut") c.MouseDown += Keo;
+            if (v.Loai != "nut" && v.Id != "vao_ngay") c.MouseDown += Keo;
             if (v.Loai == "tin") ThemTin(c);
             if (v.Loai == "may_chu") ThemMayChu(c);
             _vung[v.Id] = c;
