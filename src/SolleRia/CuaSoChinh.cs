@@ -546,8 +546,8 @@ public sealed class VungVe : Control
         {
             Alignment = can == "trai" ? StringAlignment.Near : can == "phai" ? StringAlignment.Far : StringAlignment.Center,
             LineAlignment = StringAlignment.Center,
-            // Dòng chữ một dòng thì cắt bằng "…" thay vì tràn xuống dưới vùng.
-            FormatFlags = chu.Contains('\n') ? 0 : StringFormatFlags.NoWrap,
+            // Dòng chữ (không phải nút) một dòng thì cắt bằng "…" thay vì tràn xuống dưới vùng.
+            FormatFlags = chu.Contains('\n') || _v.Loai == "nut" ? 0 : StringFormatFlags.NoWrap,
             Trimming = StringTrimming.EllipsisCharacter,
         };
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
