@@ -400,7 +400,7 @@ public sealed class CuaSoChinh : Form
         catch (ArgumentException e) { Ghi(e.Message); HopThoaiLC.Bao(this, _gd, _gd.Chu("nhan_qua"), e.Message); }
     }
 
-    /// <summary>Chọn máy chủ: nhớ máy, ghi serverlist.txt của client.</summary>
+    /// <summary>Chọn máy chủ: nhớ máy, ghi serverlist.txt của client, rồi kiểm lại với máy mới.</summary>
     void ChonMay(MayGd m)
     {
         if (m == null || m == _may) return;
@@ -408,8 +408,8 @@ public sealed class CuaSoChinh : Form
         _gd.MaDangDung = m.MaHieuLuc;
         _tt.May = m.MaHieuLuc;
         try { _tt.Luu(); } catch (Exception e) { Ghi("Không lưu được máy đã chọn: " + e.Message); }
-        Game.MayChoPhep = Manifest?.Host;
         GhiServerlist(m.PhanServerlist() ?? _ban?.MayChu);
+        _ = KiemTra();
     }
 
     /// <summary>element/userdata/serverlist.txt (GBK): dòng nhóm, rồi "Tên\tCổng:Địa chỉ" mỗi máy.</summary>
