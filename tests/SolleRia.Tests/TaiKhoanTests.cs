@@ -38,7 +38,6 @@ public class TaiKhoanTests
         Assert.Equal("het_han", (await Loi(() => q.DoiQua(11, "CU"))).Ma);
         Assert.Equal("chua_toi", (await Loi(() => q.DoiQua(11, "SAU"))).Ma);
         Assert.Equal("nhan_vat", (await Loi(() => q.DoiQua(21, "KHAITRUONG"))).Ma);
-        Assert.Empty((await q.DoiQua(12, "CU").ContinueWith(t => new KetQuaDoiQua())).VatPham);
 
         await q.DangXuat();
         Assert.False(q.DaDangNhap);
