@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
@@ -7,16 +6,6 @@ namespace SolleRia.Tests;
 /// <summary>Lần kiểm của cửa sổ chính với máy chủ giả: trạng thái máy chủ đọc trước, bản ký của máy giả bị từ chối, rồi đường không mạng.</summary>
 public class KiemTraTests
 {
-    static void Cho(Func<bool> dk)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!dk())
-        {
-            Application.DoEvents(); Thread.Sleep(20);
-            if (sw.ElapsedMilliseconds > 30000) throw new TimeoutException(string.Join(" / ", Application.OpenForms.Cast<Form>().SelectMany(f => CuaSoChinhTests.TatCa(f)).Select(c => c.Text).Where(t => t.Length > 0)));
-        }
-    }
-
     [Fact]
     public void KiemTra_BaoTri_TuChoiBanKy_MatMay() => TroGiup.GiaoDien(() =>
     {
@@ -35,7 +24,7 @@ public class KiemTraTests
         using var cs = new CuaSoChinh(ThamSo.Doc([]), g, gd, KhoiDongTests.Exe, nhatKy);
         var vung = cs.Controls.OfType<VungVe>().ToDictionary(c => c.Vung.Id);
         cs.Show();
-        Cho(() => vung["trang_thai"].Text == gd.Chu("bao_tri"));
+        TaiKhoanTests.Cho(() => vung["trang_thai"].Text == gd.Chu("bao_tri"));
         Assert.Equal("Bảo trì tới 10 giờ", vung["thong_tin"].Text);
         Assert.Equal(gd.Chu("thu_lai"), vung["vao_game"].Text);
 
@@ -45,7 +34,7 @@ public class KiemTraTests
         Directory.CreateDirectory(Path.Combine(g.Element, "userdata"));
         File.WriteAllText(Game.TepDangChon(g), "[Server]\r\nCurrentServerAddress = " + ((IPEndPoint)nghe.LocalEndpoint).Port + ":127.0.0.1\r\n");
         CuaSoChinhTests.Bam(vung["vao_game"]);
-        Cho(() => vung["vao_game"].Text == gd.Chu("vao_game"));
+        TaiKhoanTests.Cho(() => vung["vao_game"].Text == gd.Chu("vao_game"));
         nghe.Stop();
         Assert.Equal(gd.Chu("mat_may_cap_nhat", 0), vung["trang_thai"].Text);
         Assert.True(vung["vao_game"].Enabled);
@@ -56,7 +45,7 @@ public class KiemTraTests
         File.Copy(client, Path.Combine(g.Element, "elementclient.exe"), true);
         CuaSoChinhTests.Bam(vung["vao_game"]);
         var ghi = Path.Combine(g.Element, "elementclient-chay.txt");
-        Cho(() => cs.IsDisposed && File.Exists(ghi));
+        TaiKhoanTests.Cho(() => cs.IsDisposed && File.Exists(ghi));
         Assert.Equal(g.Element + " | startbypatcher", File.ReadAllText(ghi).Trim());
 
         // Không có máy chủ nào, chưa có client → chưa tải được, nút THỬ LẠI.
@@ -64,7 +53,7 @@ public class KiemTraTests
         using var cs2 = new CuaSoChinh(ThamSo.Doc(["--manifest", "https://127.0.0.1:" + cong + "/va/manifest.json"]), new ThuMucGame(TroGiup.ThuMucTam()), gd, KhoiDongTests.Exe, []);
         var vung2 = cs2.Controls.OfType<VungVe>().ToDictionary(c => c.Vung.Id);
         cs2.Show();
-        Cho(() => vung2["vao_game"].Text == gd.Chu("thu_lai"));
+        TaiKhoanTests.Cho(() => vung2["vao_game"].Text == gd.Chu("thu_lai"));
         Assert.Equal(gd.Chu("khong_tai_duoc"), vung2["trang_thai"].Text);
 
         // Client có bảo vệ mà khoá dữ liệu đã hết hạn, không có bản ký để xin khoá → cần mạng để xác thực, không mở game.
@@ -74,9 +63,9 @@ public class KiemTraTests
         using var cs3 = new CuaSoChinh(ThamSo.Doc([]), g3, gd, KhoiDongTests.Exe, []);
         var vung3 = cs3.Controls.OfType<VungVe>().ToDictionary(c => c.Vung.Id);
         cs3.Show();
-        Cho(() => vung3["vao_game"].Text == gd.Chu("vao_game"));
+        TaiKhoanTests.Cho(() => vung3["vao_game"].Text == gd.Chu("vao_game"));
         CuaSoChinhTests.Bam(vung3["vao_game"]);
-        Cho(() => vung3["trang_thai"].Text == gd.Chu("can_mang_xac_thuc"));
+        TaiKhoanTests.Cho(() => vung3["trang_thai"].Text == gd.Chu("can_mang_xac_thuc"));
         nghe3.Stop();
         Assert.False(cs3.IsDisposed);
     });
