@@ -221,7 +221,7 @@ public sealed class BoTaiGame
         {
             await TaiGz(m, gz, huy).ConfigureAwait(false);
             try { await Task.Run(() => GiaiNenVao(gz, m, dau, huy), huy).ConfigureAwait(false); break; }
-            catch (InvalidDataException) when (lan < SoLanThu)
+            catch (Exception e) when ((e is InvalidDataException or IOException) && lan < SoLanThu)
             { XoaTep(gz); Interlocked.Add(ref _daTai, -KichNen(m)); }
             lan++;
         }

@@ -302,7 +302,7 @@ namespace SolleRia
         {
             // The trailing separator is trimmed so that Substring(goc.Length + 1) below removes
             // exactly the root and one separator.
-            var goc = Path.GetFullPath(thuMuc).TrimEnd('\\');
+            var goc = Path.GetFullPath(thuMuc).TrimEnd('\\', Path.DirectorySeparatorChar);
             using (var ms = new MemoryStream())
             {
                 // leaveOpen is true so the stream can still be read after the archive is disposed.

@@ -257,7 +257,7 @@ static class Program
               .Append(gd.Ghim()?.SoCa ?? 0).Append("\r\n");
         }
         catch (Exception e) { sb.Append("giao_dien=loi ").Append(e.Message).Append("\r\n"); }
-        try { sb.Append("webview2=").Append(Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString()).Append("\r\n"); }
+        try { sb.Append("webview2=" + Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString()).Append("\r\n"); }
         catch (Exception e) { sb.Append("webview2=loi ").Append(e.GetType().Name).Append(": ").Append(e.Message).Append("\r\n"); }
         File.WriteAllText(tep, sb.ToString(), new System.Text.UTF8Encoding(false));
         return 0;

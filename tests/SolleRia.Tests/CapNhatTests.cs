@@ -87,6 +87,17 @@ public class CapNhatTests
         Assert.Equal(2, kq.DaTai);
         Assert.Equal(dd.Tep.Count - 2, kq.DungSan);
         GiongGame(nguon, g.Goc);
+        // Máy chủ đưa gz hỏng: lần tải đó lỗi; gz được sửa thì lần sau tải xong
+        var a = dd.Tep.Single(m => m.DuongDan == "element/a.txt");
+        var gz = File.ReadAllBytes(may.Web(a.Tai!)); var hong = (byte[])gz.Clone(); hong[10] = 0xFF;   // khối deflate loại cấm
+        File.WriteAllBytes(may.Web(a.Tai!), hong);
+        File.Delete(Path.Combine(g.Element, "a.txt"));
+        (kq, _) = await bo.Chay(dd, CheDoTai.Cai, default);
+        Assert.False(kq.Xong);
+        File.WriteAllBytes(may.Web(a.Tai!), gz);
+        (kq, _) = await bo.Chay(dd, CheDoTai.Cai, default);
+        Assert.True(kq.Xong, string.Join("\n", kq.Loi));
+        GiongGame(nguon, g.Goc);
     }
 
     /// <summary>Tệp lớn tải theo dải song song rồi ghép; dải đã có thì tải tiếp; 404 ném KhoMatException.</summary>

@@ -33,6 +33,9 @@ public class GiaoDienTests
         Assert.Null(GoiGiaoDien.DocDuoiExe(tep));
 
         var g = GoiGiaoDien.DocZip(zip, "zip");
+        var goc = TaoGoi(TroGiup.ThuMucTam(), "A") + Path.DirectorySeparatorChar;  // gốc có dấu phân cách ở cuối
+        using (var kho = new ZipArchive(new MemoryStream(GoiGiaoDien.NenThuMuc(goc))))
+            Assert.Equal(new[] { "anh/nut.png", GoiGiaoDien.TenTep }, kho.Entries.Select(e => e.FullName));
         Assert.Equal("A", g.Ten);
         Assert.Equal(new Size(4, 3), g.Anh("anh\\nut.png")!.Size);
         Assert.False(g.Bat("nhan_qua"));

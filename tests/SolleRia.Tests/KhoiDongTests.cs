@@ -32,7 +32,7 @@ public class KhoiDongTests
         Assert.Contains("phien_ban=" + typeof(GoiGiaoDien).Assembly.GetName().Version + "\r\n", bc);
         Assert.Contains("giao_dien=mặc định\r\n", bc);
         Assert.Contains("ca=0\r\n", bc);
-        Assert.Contains("webview2=", bc);
+        Assert.Matches("(?m)^webview2=(?!webview2=)", bc);
     }
 
     static byte[] Png(int w, int h, Action<Graphics> ve)
