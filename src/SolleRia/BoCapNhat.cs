@@ -165,6 +165,7 @@ public sealed class BoCapNhat
         // A pack left half-written by an earlier run is restored before hashing, otherwise KiemMuc
         // would hash a torn pack.
         KhoiPhucGoiDo();
+        Interlocked.Exchange(ref _byteMang, 0);   // bytes tải của riêng lần chạy này
         ds = await ThemGoiThieu(bv, ds, huy).ConfigureAwait(false);
         // This runs again because ThemGoiThieu may have added whole packs that now cover
         // inside-pack items.

@@ -148,7 +148,7 @@ public sealed class BoTaiGame
         // Empty entries with the empty-content hash are written directly as zero-byte files and
         // removed from the download list.
         foreach (var m in can.Where(x => x.KichThuoc == 0 && IsShaRong(x)).ToList())
-        { var d = _goc.DuongTep(m.DuongDan)!; Directory.CreateDirectory(Path.GetDirectoryName(d)!); File.WriteAllBytes(d, Array.Empty<byte>()); kq.DaAp++; can.Remove(m); }
+        { var d = _goc.DuongTep(m.DuongDan)!; Directory.CreateDirectory(Path.GetDirectoryName(d)!); File.WriteAllBytes(d + ".tai-moi", Array.Empty<byte>()); DoiTen(d + ".tai-moi", d); kq.DaAp++; can.Remove(m); }
         // Cùng nội dung = cùng sha = một gz, dù khác đường dẫn
         var gom = can.GroupBy(m => m.Sha256.ToLowerInvariant()).Select(g => g.ToList()).OrderByDescending(g => KichNen(g[0])).ToList();
         BatDau("Đang tải game", gom.Sum(g => KichNen(g[0])), can.Count, can.Sum(m => m.KichThuoc));

@@ -88,13 +88,14 @@ public sealed class SoKiemTep
                 StringComparer.OrdinalIgnoreCase);
             return s;
         }
-        catch (Exception) { return new SoKiemTep(); }
+        // A file that cannot be read is not taken as an empty book, so a later save cannot overwrite it.
+        catch (Exception e) when (e is not IOException and not UnauthorizedAccessException) { return new SoKiemTep(); }
     }
 
     public void Ghi(string tep, string maMay)
     {
         byte[] ro = MaHoa(JsonSerializer.SerializeToUtf8Bytes(this), maMay);
-        Directory.CreateDirectory(Path.GetDirectoryName(tep));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(tep)));
         string tam = tep + ".tam";
         // Writing to a temp file and then replacing keeps a crash from leaving a half-written
         // book.

@@ -27,6 +27,7 @@ namespace SolleRia
             Text = tieuDe;
             Font = TaoPhong(gd, 9.75f, false);
             PhongDam = TaoPhong(gd, 10.5f, true);
+            Disposed += (s, e) => { Font.Dispose(); PhongDam.Dispose(); };
             BackColor = gd.Mau("vien_hop");
             Padding = new Padding(1);
 
@@ -437,7 +438,8 @@ namespace SolleRia
                 _bao.Text = ds.Count == 0
                     ? "Tài khoản chưa có nhân vật (nhân vật mới tạo có thể cần vài phút mới hiện)."
                     : "";
-                _ma.Focus();
+                // Ban(true) is still on here, so the box is enabled first to take the focus.
+                _ma.Enabled = true; _ma.Focus();
             }
             catch (LoiApi ex) { LoiPhien(ex); }
             finally { Ban(false); }

@@ -24,8 +24,9 @@ public sealed class ThamSo
     public string DongKhoiDongLai()
     {
         var s = new System.Text.StringBuilder();
-        // Quotes are stripped from values so each one stays a single quoted argument.
-        foreach (var t in GiuLai) s.Append('"').Append(t.Replace("\"", "")).Append("\" ");
+        // Quotes are stripped from values so each one stays a single quoted argument; trailing
+        // backslashes are doubled so they do not escape the closing quote.
+        foreach (var t in GiuLai.Select(x => x.Replace("\"", ""))) s.Append('"').Append(t).Append('\\', t.Length - t.TrimEnd('\\').Length).Append("\" ");
         return s.Append("--sau-tu-cap-nhat").ToString();
     }
 }

@@ -253,13 +253,13 @@ public sealed class GoiPck
         if (!f1.Exists) return null;
         var s = new StringBuilder();
         // The trace is size@UTC ticks for the main file, then |size@ticks for .pkx, .pkx1 and
-        // onward until the first missing part.
+        // onward until the first missing numbered part, the same parts Mo reads.
         s.Append(f1.Length).Append('@').Append(f1.LastWriteTimeUtc.Ticks);
         var goc = Path.ChangeExtension(tep, null);
         for (int i = 0; ; i++)
         {
             var f = new FileInfo(goc + ".pkx" + (i == 0 ? "" : i.ToString()));
-            if (!f.Exists) break;
+            if (!f.Exists) { if (i == 0) continue; break; }
             s.Append('|').Append(f.Length).Append('@').Append(f.LastWriteTimeUtc.Ticks);
         }
         return s.ToString();
