@@ -27,7 +27,7 @@ public static class GhiPckNoi
     /// Mutable copy of TranPhan that the size check compares against, so the per-part ceiling can
     /// be lowered without touching the public constant.
     /// </summary>
-    private static long _tranPhan = 2147483392L;
+    private static long _tranPhan = TranPhan;
 
     /// <summary>Nhật ký khôi phục: {tên gói}.ghi-do — `QGD1` + u16 dài tên + tên UTF-8 + i64 cỡ
     /// phần gốc + 12 byte đầu gói gốc + SHA256(phần trên).</summary>
@@ -91,12 +91,12 @@ public static class GhiPckNoi
     public static KetQuaGhiNoi Ghi(string tepPck, IDictionary<string, byte[]> thay, bool themMoi = true)
     {
         tepPck = Path.GetFullPath(tepPck);
-        var ls = new KetQuaGhiNoi { Goi = tepPck };
+        var kq = new KetQuaGhiNoi { Goi = tepPck };
         // A leftover journal from a crashed run is replayed before the archive is read, so the
         // table opened below is the pre-crash one.
-        ls.DaKhoiPhuc = KhoiPhuc(tepPck);
+        kq.DaKhoiPhuc = KhoiPhuc(tepPck);
         var goi = GoiPck.Mo(tepPck);
-        ls.KichCu = ls.KichMoi = goi.TongDai;
+        kq.KichCu = kq.KichMoi = goi.TongDai;
 
         var moi = new Dictionary<MucPck, byte[]>();     // mục → nội dung mới
         var them = new List<KeyValuePair<string, byte[]>>();   // (đường gói, nội dung) cái thêm
@@ -109,7 +109,7 @@ public static class GhiPckNoi
             var muc = goi.Tim(duong);
             if (muc == null)
             {
-                if (!themMoi) { ls.KhongCo.Add(duong); continue; }
+                if (!themMoi) { kq.KhongCo.Add(duong); continue; }
                 var duongGoi = DuongTrongGoi(goi.Ten, duong);
                 // Called only for its exception: a name outside GBK or over 259 bytes fails here,
                 // before any file is opened for writing.
@@ -119,7 +119,7 @@ public static class GhiPckNoi
                 if (!daThem.Add(GoiPck.Chuan(duongGoi)))
                     throw new ArgumentException("Hai khóa cùng trỏ tới " + duongGoi + ".");
                 them.Add(new KeyValuePair<string, byte[]>(duongGoi, noiDung));
-                ls.DaThem.Add(duongGoi);
+                kq.DaThem.Add(duongGoi);
                 continue;
             }
             // Two keys resolving to the same entry would leave the last one silently winning, so
@@ -129,97 +129,96 @@ public static class GhiPckNoi
             // The byte comparison runs only when sizes match; an entry that fails to read is
             // treated as different and rewritten.
             if (muc.Kich == noiDung.Length)
-                try { giong = goi.DocKiem(muc).AsSpan().SequenceEqual((ReadOnlySpan<byte>)noiDung); }
+                try { giong = goi.DocKiem(muc).AsSpan().SequenceEqual(noiDung); }
                 catch (InvalidDataException) { }
-            if (giong) { ls.GiongSan.Add(muc.DuongDan); continue; }   // không đổi → không chạm
+            if (giong) { kq.GiongSan.Add(muc.DuongDan); continue; }   // không đổi → không chạm
             moi[muc] = noiDung;
-            ls.DaThay.Add(muc.DuongDan);
+            kq.DaThay.Add(muc.DuongDan);
         }
 
         // Nothing to replace or add: the archive and journal are never touched.
-        if (!ls.CoDoi) return ls;
+        if (!kq.CoDoi) return kq;
 
         // Dữ liệu mới, mục lục và đuôi được nối vào cuối phần cuối của gói.
-        int idxMo = goi.Phan.Count - 1;
-        var phanCu = goi.Phan[idxMo];
-        var cilCu = new FileInfo(phanCu).Length;
+        int cuoi = goi.Phan.Count - 1;
+        var phanCu = goi.Phan[cuoi];
+        var daiCu = new FileInfo(phanCu).Length;
         // Example: parts of 2,000,000,000 and 500,000,000 bytes give TongDai 2,500,000,000 and
-        // loaiM 2,000,000,000, so tongCu − loaiM is the last part's new size.
-        var loaiM = goi.TongDai - cilCu;   // byte nằm trong các phần trước phần cuối
+        // daiPhanTruoc 2,000,000,000, so tongMoi − daiPhanTruoc is the last part's new size.
+        var daiPhanTruoc = goi.TongDai - daiCu;   // byte nằm trong các phần trước phần cuối
 
         // ---- Nén trước khi sờ phần: một tệp không nén được thì lỗi SẠCH
         //      (gói còn nguyên); tên GBK hỏng cũng vậy. ----
-        var dataCu = new List<byte[]>();                       // từng khúc dữ liệu theo thứ tự ghi
-        var luuMDc = new Dictionary<MucPck, long>();          // mục → offset dữ liệu mới
-        var luuMDcb = new Dictionary<MucPck, byte[]>();       // mục → bản nén mới
+        var khucMoi = new List<byte[]>();                       // từng khúc dữ liệu theo thứ tự ghi
+        var viTriMoi = new Dictionary<MucPck, long>();          // mục → offset dữ liệu mới
+        var nenMoi = new Dictionary<MucPck, byte[]>();       // mục → bản nén mới
         // New data starts at the current total length, offsets being absolute across all parts;
         // replaced entries keep table order, added ones follow.
-        long no0 = goi.TongDai;
+        long viTri = goi.TongDai;
         foreach (var mucC in goi.Muc)
             if (moi.TryGetValue(mucC, out var noiDung))
             {
                 var chua = Nen(noiDung);
-                luuMDcb[mucC] = chua; luuMDc[mucC] = no0; dataCu.Add(chua); no0 += chua.Length;
+                nenMoi[mucC] = chua; viTriMoi[mucC] = viTri; khucMoi.Add(chua); viTri += chua.Length;
             }
-        var batchOff = new List<long>();
-        var batchDc = new List<byte[]>();                      // nén theo thứ tự them → offset
+        var viTriThem = new List<long>();
+        var nenThem = new List<byte[]>();                      // nén theo thứ tự them → offset
         foreach (var mt in them)
         {
             var zt = Nen(mt.Value);
-            batchDc.Add(zt); batchOff.Add(no0); dataCu.Add(zt); no0 += zt.Length;
+            nenThem.Add(zt); viTriThem.Add(viTri); khucMoi.Add(zt); viTri += zt.Length;
         }
 
-        long vtuBanGhi = no0;
-        byte[] mlCu;
+        long viTriMucLuc = viTri;
+        byte[] mucLucMoi;
         using (var ml = new MemoryStream())
         {
             foreach (var mucC in goi.Muc)
             {
-                if (!luuMDcb.TryGetValue(mucC, out var chua))
+                if (!nenMoi.TryGetValue(mucC, out var chua))
                 { ml.Write(mucC.Tho, 0, mucC.Tho.Length); continue; }   // giữ NGUYÊN byte cũ
                 var r = (byte[])mucC.BanGhi.Clone();
                 // Record layout: offset at 260, original size at 264, stored size at 268; the
                 // offset is truncated to u32, which the 4 GB check below keeps exact.
-                DatU32(r, 260, (uint)luuMDc[mucC]); DatU32(r, 264, (uint)moi[mucC].Length); DatU32(r, 268, (uint)chua.Length);
+                DatU32(r, 260, (uint)viTriMoi[mucC]); DatU32(r, 264, (uint)moi[mucC].Length); DatU32(r, 268, (uint)chua.Length);
                 var mh = MaHoaMuc(r); ml.Write(mh, 0, mh.Length);
             }
             for (int i = 0; i < them.Count; i++)
             {
                 // A new record is zero-filled, so the GBK name (at most 259 bytes) is always
                 // NUL-terminated before offset 260.
-                var r = new byte[276];
+                var r = new byte[GoiPck.CoMuc];
                 var tg = TenGbk(them[i].Key); Buffer.BlockCopy(tg, 0, r, 0, tg.Length);
-                DatU32(r, 260, (uint)batchOff[i]); DatU32(r, 264, (uint)them[i].Value.Length); DatU32(r, 268, (uint)batchDc[i].Length);
+                DatU32(r, 260, (uint)viTriThem[i]); DatU32(r, 264, (uint)them[i].Value.Length); DatU32(r, 268, (uint)nenThem[i].Length);
                 var mh = MaHoaMuc(r); ml.Write(mh, 0, mh.Length);
             }
-            mlCu = ml.ToArray();
+            mucLucMoi = ml.ToArray();
         }
-        var duoiCu = (byte[])goi.Duoi.Clone();
+        var duoiMoi = (byte[])goi.Duoi.Clone();
         // New total = data end + table + 280-byte tail.
-        long tongCu = vtuBanGhi + mlCu.Length + 280;
-        const long CUOU = 4294967295L;                         // U32LE tổng dài (trần 4 GB)
+        long tongMoi = viTriMucLuc + mucLucMoi.Length + GoiPck.CoDuoi;
+        const long TranTong = uint.MaxValue;                         // U32LE tổng dài (trần 4 GB)
         // Both size limits are checked before opening files, so an oversized write fails with the
         // archive untouched.
-        if (tongCu > CUOU)
+        if (tongMoi > TranTong)
             throw new NotSupportedException(Path.GetFileName(tepPck) + " sẽ vượt 4 GB sau khi ghi: cần dọn gói / bộ cài mới. Gói giữ nguyên.");
-        if (tongCu - loaiM > _tranPhan)
+        if (tongMoi - daiPhanTruoc > _tranPhan)
             throw new NotSupportedException(Path.GetFileName(phanCu) + " sẽ vượt trần 2 GB mỗi phần của engine (" +
-                (tongCu - loaiM).ToString("N0") + " byte): cần dọn gói / bộ cài mới. Gói giữ nguyên.");
+                (tongMoi - daiPhanTruoc).ToString("N0") + " byte): cần dọn gói / bộ cài mới. Gói giữ nguyên.");
 
-        const uint BitTong = 0xA8937462u;                              // mặt nạ offset mục lục trong đuôi
         // The tail holds the table offset XOR-masked; the entry count is stored plain.
-        DatU32(duoiCu, 8, (uint)vtuBanGhi ^ BitTong);                  // offset mục lục trong đuôi
-        DatU32(duoiCu, 272, (uint)(goi.Muc.Count + them.Count));       // số mục = tổng mục lục mới
+        DatU32(duoiMoi, 8, (uint)viTriMucLuc ^ GoiPck.Khoa1);                  // offset mục lục trong đuôi
+        DatU32(duoiMoi, 272, (uint)(goi.Muc.Count + them.Count));       // số mục = tổng mục lục mới
 
         // ---- sidecar nhật ký trước, ghi thiệt sau ----
-        FileStream? up = null, us = null;
+        FileStream? phanCuoi = null, phanDau = null;
         // Files are opened exclusively first, so a game holding the archive makes the write fail
         // before the journal exists.
-        try { up = MoGhi(phanCu); if (idxMo > 0) us = MoGhi(goi.Phan[0]); }
-        catch (Exception oax) when (oax is IOException or UnauthorizedAccessException)
+        try { phanCuoi = MoGhi(phanCu); if (cuoi > 0) phanDau = MoGhi(goi.Phan[0]); }
+        catch (Exception loiMo) when (loiMo is IOException or UnauthorizedAccessException)
         {
-            up?.Dispose();   // mở phần đầu lỗi: giải phóng phần đã mở, không rò handle
-            throw new IOException(Path.GetFileName(tepPck) + " đang bị mở (game đang chạy?) nên chưa ghi được; gói giữ nguyên.\r\n" + oax.Message, oax);
+            phanCuoi?.Dispose();   // mở phần đầu lỗi: giải phóng phần đã mở, không rò handle
+            throw new IOException(Path.GetFileName(tepPck) + " đang bị mở (game đang chạy?) nên chưa ghi được; gói giữ nguyên.\r\n" + loiMo.Message, loiMo);
         }
         var nkTen = NhatKy(tepPck);
         var ghiNhatKy = false;
@@ -229,35 +228,35 @@ public static class GhiPckNoi
             {
                 // The journal must be on disk before the first byte of the part changes; recovery
                 // depends on this order.
-                GhiNhatKy(nkTen, Path.GetFileName(phanCu), cilCu, goi.Dau);
+                GhiNhatKy(nkTen, Path.GetFileName(phanCu), daiCu, goi.Dau);
                 ghiNhatKy = true;
                 // Buoc(1): nhật ký nằm trên đĩa, PHẦN CHƯA CHẠM.
                 Buoc(1);
                 // Writing starts at the old end of the part, leaving all existing bytes in place
                 // so truncation alone undoes it.
-                up.Seek(cilCu, SeekOrigin.Begin);
-                for (int i = 0; i < dataCu.Count; i++)
+                phanCuoi.Seek(daiCu, SeekOrigin.Begin);
+                for (int i = 0; i < khucMoi.Count; i++)
                 {
-                    up.Write(dataCu[i], 0, dataCu[i].Length);
-                    if (i == 0) { up.Flush(true); Buoc(2); }       // (2) khúc dữ liệu đầu tiên đã vào phần
+                    phanCuoi.Write(khucMoi[i], 0, khucMoi[i].Length);
+                    if (i == 0) { phanCuoi.Flush(true); Buoc(2); }       // (2) khúc dữ liệu đầu tiên đã vào phần
                 }
-                up.Write(mlCu, 0, mlCu.Length);                    // mục lục mới
-                up.Write(duoiCu, 0, duoiCu.Length);                 // đuôi
-                up.Flush(true);
+                phanCuoi.Write(mucLucMoi, 0, mucLucMoi.Length);                    // mục lục mới
+                phanCuoi.Write(duoiMoi, 0, duoiMoi.Length);                 // đuôi
+                phanCuoi.Flush(true);
                 Buoc(3);                                            // (3) mục lục + đuôi nằm trên đĩa, tổng dài 4 byte đầu CHƯA
                 // For a single-part archive the header lives in the same part already open.
-                var us2 = us ?? up;
-                var mD = new byte[4]; DatU32(mD, 0, (uint)tongCu);
+                var ghiDau = phanDau ?? phanCuoi;
+                var tongU32 = new byte[4]; DatU32(tongU32, 0, (uint)tongMoi);
                 // The total-length field is written last, after table and tail are flushed, so a
                 // crash before it leaves the old header that recovery rewrites anyway.
-                us2.Seek(4, SeekOrigin.Begin); us2.Write(mD, 0, 4);        // tổng dài trong đầu gói
-                us2.Flush(true);
+                ghiDau.Seek(4, SeekOrigin.Begin); ghiDau.Write(tongU32, 0, 4);        // tổng dài trong đầu gói
+                ghiDau.Flush(true);
                 Buoc(4);
             }
-            finally { up.Dispose(); us?.Dispose(); }
+            finally { phanCuoi.Dispose(); phanDau?.Dispose(); }
 
             // Xong: đọc lại gói và kiểm mọi mục.
-            KiemSauGhi(tepPck, goi, moi, them, tongCu);
+            KiemSauGhi(tepPck, goi, moi, them, tongMoi);
             // Only a write that passed the check drops the journal; any earlier exception leads to
             // recovery below.
             File.Delete(nkTen);                                    // ghi xong: hết nhật ký
@@ -277,9 +276,9 @@ public static class GhiPckNoi
             throw;
         }
         GoiPck.BoDem(tepPck);                                  // bỏ cache mục lục cũ
-        ls.PhanGhi = phanCu;
-        ls.KichMoi = tongCu;
-        return ls;
+        kq.PhanGhi = phanCu;
+        kq.KichMoi = tongMoi;
+        return kq;
     }
 
     // ---- nhật ký khôi phục ghi + kiểm sau ghi ----
@@ -319,10 +318,10 @@ public static class GhiPckNoi
                 throw new InvalidDataException("Gói vừa ghi: mục " + i + " đổi tên (" + b.DuongDan + ").");
             if (moi.TryGetValue(a, out var noiDung))
             {
-                if (b.Kich != noiDung.Length || !g2.DocKiem(b).AsSpan().SequenceEqual((ReadOnlySpan<byte>)noiDung))
+                if (b.Kich != noiDung.Length || !g2.DocKiem(b).AsSpan().SequenceEqual(noiDung))
                     throw new InvalidDataException("Gói vừa ghi: " + b.DuongDan + " đọc lại không khớp nội dung mới.");
             }
-            else if (!b.BanGhi.AsSpan().SequenceEqual((ReadOnlySpan<byte>)a.BanGhi))
+            else if (!b.BanGhi.AsSpan().SequenceEqual(a.BanGhi))
                 throw new InvalidDataException("Gói vừa ghi: bản ghi của " + b.DuongDan + " bị đổi.");
         }
         for (int i = 0; i < them.Count; i++)
@@ -427,8 +426,8 @@ public static class GhiPckNoi
         var zp = Nen(rec);
         var o = new byte[8 + zp.Length];
         // Both words hold the same length under two different XOR masks.
-        DatU32(o, 0, (uint)(zp.Length ^ unchecked((int)0xA8937462u)));
-        DatU32(o, 4, (uint)(zp.Length ^ unchecked((int)0xF1A43653u)));
+        DatU32(o, 0, (uint)(zp.Length ^ unchecked((int)GoiPck.Khoa1)));
+        DatU32(o, 4, (uint)(zp.Length ^ unchecked((int)GoiPck.Khoa2)));
         Buffer.BlockCopy(zp, 0, o, 8, zp.Length);
         return o;
     }

@@ -114,13 +114,13 @@ public sealed class GoiPck
         var dau = DocLuong(0, 12);
         if (BitConverter.ToUInt32(dau, 0) != DauTep)
         {
-            var thm = Path.GetDirectoryName(Tep); var ten = Path.GetFileName(Tep);
-            bool mh = File.Exists(Tep + ".goc-drm") || (thm != null && File.Exists(Path.Combine(thm, "bao-ve.cfg")))
+            var thuMuc = Path.GetDirectoryName(Tep); var ten = Path.GetFileName(Tep);
+            bool maHoa = File.Exists(Tep + ".goc-drm") || (thuMuc != null && File.Exists(Path.Combine(thuMuc, "bao-ve.cfg")))
                       || string.Equals(ten, "surfaces.pck", StringComparison.OrdinalIgnoreCase)
                       || string.Equals(ten, "configs.pck", StringComparison.OrdinalIgnoreCase)
                       || string.Equals(ten, "interfaces.pck", StringComparison.OrdinalIgnoreCase);
             throw new InvalidDataException(Path.GetFileName(Tep) +
-                (mh ? ": đang MÃ HÓA DRM — dùng 'Tệp › Khôi phục client (bỏ mã hóa DRM)' trước khi mở / đóng gói. Mã hóa là bước CUỐI khi phát hành."
+                (maHoa ? ": đang MÃ HÓA DRM — dùng 'Tệp › Khôi phục client (bỏ mã hóa DRM)' trước khi mở / đóng gói. Mã hóa là bước CUỐI khi phát hành."
                     : ": không phải gói Angelica .pck."));
         }
         // The 280-byte trailer is at the very end of the last part, so it is read from the
@@ -134,15 +134,15 @@ public sealed class GoiPck
             throw new InvalidDataException(Path.GetFileName(Tep) + ": đuôi gói sai dấu.");
 
         int soMuc = BitConverter.ToInt32(duoi, 272);
-        long daiMucLuc = BitConverter.ToUInt32(duoi, 8) ^ Khoa1;
+        long viTriMucLuc = BitConverter.ToUInt32(duoi, 8) ^ Khoa1;
         // The start is XOR-decoded with Khoa1 and must fall strictly inside the data before the
         // trailer, otherwise the table read below would run into or past the trailer.
-        if (daiMucLuc <= 0 || daiMucLuc >= len - CoDuoi || soMuc < 0)
+        if (viTriMucLuc <= 0 || viTriMucLuc >= len - CoDuoi || soMuc < 0)
             throw new InvalidDataException(Path.GetFileName(Tep) + ": vị trí bảng mục sai.");
 
         // The table runs from its decoded start up to the trailer, so its length is the total size
         // minus the trailer minus that start; the earlier range check keeps this positive.
-        var raw = DocLuong(daiMucLuc, (int)(len - CoDuoi - daiMucLuc)); // bảng mục nằm ngay trước đuôi
+        var raw = DocLuong(viTriMucLuc, (int)(len - CoDuoi - viTriMucLuc)); // bảng mục nằm ngay trước đuôi
         var GBK = Encoding.GetEncoding(936);
         int o = 0;
         for (int i = 0; i < soMuc; i++)
@@ -323,12 +323,12 @@ public sealed class GoiPck
 
     /// <summary>Thư mục → danh sách đường dẫn tệp nằm <b>trực tiếp</b> trong nó, theo thứ tự trong mục lục (so khớp <c>Ordinal</c>).
     /// Đường dẫn thiếu tiền tố tên gói thì được thêm vào. Dựng một lần rồi giữ lại.</summary>
-    internal System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>> ThuMucCon
+    internal Dictionary<string, List<string>> ThuMucCon
     {
         get
         {
             if (_thuMucCon != null) return _thuMucCon;
-            var r = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>(StringComparer.Ordinal);
+            var r = new Dictionary<string, List<string>>(StringComparer.Ordinal);
             var g = Ten.ToLowerInvariant() + "\\";
             foreach (var m in Muc)
             {
@@ -342,7 +342,7 @@ public sealed class GoiPck
             return _thuMucCon = r;
         }
     }
-    private System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>? _thuMucCon;
+    private Dictionary<string, List<string>>? _thuMucCon;
 }
 
 /// <summary>Kết quả ghép nội dung — để cột thông báo và ghi nhật ký.</summary>
