@@ -577,11 +577,11 @@ public sealed class BoCapNhat
     {
         var rs = new List<string>();
         if (!Directory.Exists(_goc.Element)) return rs;
-        foreach (var dd in Directory.GetFiles(_goc.Element, "*.ghi-do", SearchOption.AllDirectories))
+        foreach (var dd in Directory.GetFiles(_goc.Element, "*" + GhiPckNoi.DuoiNhatKy, SearchOption.AllDirectories))
         {
             // The pack path is the marker name with ".ghi-do" removed.
-            var pck = dd[..^".ghi-do".Length];
-            try { if (NpcEditor.DuLieu.GhiPckNoi.KhoiPhuc(pck)) rs.Add("Đã khôi phục " + Path.GetFileName(pck) + " sau lần ghi dở."); }
+            var pck = dd[..^GhiPckNoi.DuoiNhatKy.Length];
+            try { if (GhiPckNoi.KhoiPhuc(pck)) rs.Add("Đã khôi phục " + Path.GetFileName(pck) + " sau lần ghi dở."); }
             catch (Exception ex) { rs.Add(Path.GetFileName(pck) + ": " + ex.Message); }
         }
         return rs;
@@ -838,7 +838,7 @@ public sealed class BoCapNhat
         using var ra = new MemoryStream();
         // Decoding stops at a limit based on the listed size, capped at 256 MB, because the whole
         // entry is held in memory.
-        TaiCoGioiHan.Chep(vao, ra, TaiCoGioiHan.GioiHan(m.KichThuoc, 256L * 1024 * 1024), CancellationToken.None).GetAwaiter().GetResult();
+        TaiCoGioiHan.Chep(vao, ra, TaiCoGioiHan.GioiHan(m.KichThuoc, TaiCoGioiHan.DongCoToiDa), CancellationToken.None).GetAwaiter().GetResult();
         var b = ra.ToArray();
         if (!string.Equals(Hex(SHA256.HashData(b)), m.Sha256, StringComparison.OrdinalIgnoreCase)
             || (m.KichThuoc > 0 && b.Length != m.KichThuoc))
@@ -868,7 +868,7 @@ public sealed class BoCapNhat
         while ((n = vao.Read(dem, 0, dem.Length)) > 0)
         {
             // Vượt giới hạn là bom giải nén — dừng ngay.
-            if ((long)n > TaiCoGioiHan.GioiHan(kichThuoc, 8L * 1024 * 1024 * 1024) - dai)
+            if (n > TaiCoGioiHan.GioiHan(kichThuoc, TaiCoGioiHan.TepGameToiDa) - dai)
                 throw new InvalidDataException("Giải nén vượt kích thước cho phép.");
             h.AppendData(dem, 0, n); ra.Write(dem, 0, n); dai += n;
         }
@@ -888,7 +888,7 @@ public sealed class BoCapNhat
         // Mục chưa tính vào tổng thì cộng vào lúc này.
         if (!trongTong) { Interlocked.Add(ref _tongByte, kich); Interlocked.Increment(ref _tongMuc); }
         var url = KenhVa.Noi(_manifest, m.Tai)!;
-        var tran = TaiCoGioiHan.GioiHan(m.KichThuocNen, 8L * 1024 * 1024 * 1024);
+        var tran = TaiCoGioiHan.GioiHan(m.KichThuocNen, TaiCoGioiHan.TepGameToiDa);
         for (int lan = 1; ; lan++)
         {
             // Lần thử đứt dở phải rút lại byte đã cộng, không thì tiến độ và tốc độ vọt giả.
@@ -896,8 +896,7 @@ public sealed class BoCapNhat
             try
             {
                 await TaiDai.Tai(_http, url, gz, m.KichThuocNen, _ketNoi, SoKetNoi, SoLanThu, ChoThuMs, tran,
-                    d => { Interlocked.Add(ref _daByte, d); Interlocked.Add(ref _byteMang, d); Interlocked.Add(ref baoCao[0], d); }, huy,
-                    64L * 1024 * 1024, 24L * 1024 * 1024);
+                    d => { Interlocked.Add(ref _daByte, d); Interlocked.Add(ref _byteMang, d); Interlocked.Add(ref baoCao[0], d); }, huy);
                 // TaiDai's callback has already reported the bytes it read, so this only adds the
                 // rest (kich minus reported) to make the item total exactly KichTai.
                 if (KiemGz(gz, m)) { Interlocked.Add(ref _daByte, kich - baoCao[0]); if (!trongTong) Interlocked.Increment(ref _xongMuc); return gz; }

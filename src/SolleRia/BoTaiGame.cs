@@ -148,7 +148,7 @@ public sealed class BoTaiGame
         // Empty entries with the empty-content hash are written directly as zero-byte files and
         // removed from the download list.
         foreach (var m in can.Where(x => x.KichThuoc == 0 && IsShaRong(x)).ToList())
-        { var d = _goc.DuongTep(m.DuongDan)!; Directory.CreateDirectory(Path.GetDirectoryName(d)!); File.WriteAllBytes(d + ".tai-moi", Array.Empty<byte>()); DoiTen(d + ".tai-moi", d); kq.DaAp++; can.Remove(m); }
+        { var d = _goc.DuongTep(m.DuongDan)!; Directory.CreateDirectory(Path.GetDirectoryName(d)!); File.WriteAllBytes(d + BoCapNhat.DuoiTaiMoi, Array.Empty<byte>()); DoiTen(d + BoCapNhat.DuoiTaiMoi, d); kq.DaAp++; can.Remove(m); }
         // Cùng nội dung = cùng sha = một gz, dù khác đường dẫn
         var gom = can.GroupBy(m => m.Sha256.ToLowerInvariant()).Select(g => g.ToList()).OrderByDescending(g => KichNen(g[0])).ToList();
         BatDau("Đang tải game", gom.Sum(g => KichNen(g[0])), can.Count, can.Sum(m => m.KichThuoc));
@@ -232,7 +232,7 @@ public sealed class BoTaiGame
             var d = _goc.DuongTep(c.DuongDan)!; Directory.CreateDirectory(Path.GetDirectoryName(d)!);
             // Copies go to a temp file first, so the target is replaced by one rename only after
             // the copy has finished.
-            var t = d + ".tai-moi"; File.Copy(dau, t, true);
+            var t = d + BoCapNhat.DuoiTaiMoi; File.Copy(dau, t, true);
             DoiTen(t, d);
             Interlocked.Add(ref _daGiai, c.KichThuoc); Interlocked.Increment(ref _xongMuc);
         }
@@ -241,7 +241,7 @@ public sealed class BoTaiGame
     private void GiaiNenVao(string gz, MucTai m, string dich, CancellationToken huy)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(dich)!);
-        var tam = dich + ".tai-moi";
+        var tam = dich + BoCapNhat.DuoiTaiMoi;
         long ghi = 0;
         try
         {
@@ -256,7 +256,7 @@ public sealed class BoTaiGame
                     huy.ThrowIfCancellationRequested();
                     // Unpacking stops once output would pass the allowed size derived from the
                     // expected size, capped at 8 GiB.
-                    if (n > TaiCoGioiHan.GioiHan(m.KichThuoc, 8L * 1024 * 1024 * 1024) - ghi)
+                    if (n > TaiCoGioiHan.GioiHan(m.KichThuoc, TaiCoGioiHan.TepGameToiDa) - ghi)
                         throw new InvalidDataException("Giải nén vượt kích thước cho phép.");
                     sha256.AppendData(doc, 0, n); ra.Write(doc, 0, n); ghi += n;
                     Interlocked.Add(ref _daGiai, n);
@@ -298,9 +298,9 @@ public sealed class BoTaiGame
         }
         XoaTep(gz);
         var u = KenhVa.Noi(_dayDu, m.Tai!);
-        long tran = TaiCoGioiHan.GioiHan(m.KichThuocNen, 8L * 1024 * 1024 * 1024);
+        long tran = TaiCoGioiHan.GioiHan(m.KichThuocNen, TaiCoGioiHan.TepGameToiDa);
         await TaiDai.Tai(_http, u!, gz, m.KichThuocNen, _ketNoi, SoKetNoi, SoLanThu, ChoThuMs,
-            tran, n => Interlocked.Add(ref _daTai, n), huy, 64L * 1024 * 1024, 24L * 1024 * 1024).ConfigureAwait(false);
+            tran, n => Interlocked.Add(ref _daTai, n), huy).ConfigureAwait(false);
     }
     private static void XoaTep(string f) { try { if (File.Exists(f)) File.Delete(f); } catch (Exception) { } }
 

@@ -286,7 +286,7 @@ namespace SolleRia
             }
             if (!string.IsNullOrEmpty(tepCa) && File.Exists(tepCa))
                 File.Copy(tepCa, Path.Combine(ra, "ca.crt"), true);
-            File.WriteAllBytes(Path.Combine(ra, "giao-dien.json"), g.Json());
+            File.WriteAllBytes(Path.Combine(ra, GoiGiaoDien.TenTep), g.Json());
             return GoiGiaoDien.DocThuMuc(ra);
         }
 

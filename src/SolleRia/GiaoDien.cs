@@ -85,7 +85,7 @@ public sealed class MayChuGd
     [JsonPropertyName("ca")] public string Ca { get; set; } = "ca.crt";
 
     [JsonPropertyName("thong_bao_tep")]
-    public string ThongBaoTep { get; set; } = "launcher/du-lieu/thong-bao-dang-nhap.htm";
+    public string ThongBaoTep { get; set; } = TepThongBao;
 
     /// <summary>
     /// Same path as the ThongBaoTep default, kept as a constant for code that needs it without an

@@ -16,7 +16,7 @@ public static class TuCapNhat
     private const string DuoiMoi = ".moi-lc";
 
     // Giới hạn kích thước một tệp tải về (256 MB).
-    private const long GioiHanTep = 256L * 1024 * 1024;
+    private const long GioiHanTep = TaiCoGioiHan.DongCoToiDa;
 
     /// <summary>Xoá mọi bản launcher cũ (.cu-lc) để lại từ lần tự-cập-nhật trước.
     /// Thư mục launcher được quét đệ quy tìm tệp; thư mục .cu-lc chỉ xét ở cấp
