@@ -36,12 +36,12 @@ static class Program
         // asked; a null result means a child launcher was started or the user cancelled.
         string? goc = ThuMucGame.Tim(ts.Goc, thuMucExe) ?? ChonChoGame(ts, exe, thuMucExe);
         if (goc is null) return 1;
-        ThuMucGame giu = new(goc);
+        ThuMucGame g = new(goc);
 
         // Một launcher ở mỗi thư mục — khoá theo thư mục game.
         string tenMutex = "SolleRia-" + Convert.ToHexString(
             System.Security.Cryptography.SHA256.HashData(
-                System.Text.Encoding.UTF8.GetBytes(giu.Goc.ToLowerInvariant()))).Substring(0, 16);
+                System.Text.Encoding.UTF8.GetBytes(g.Goc.ToLowerInvariant()))).Substring(0, 16);
         using Mutex mutex = new(false, tenMutex);
         bool giuDuoc;
         // While the previous launcher is still exiting after a self-update, wait up to 20 seconds
@@ -60,21 +60,21 @@ static class Program
         // Cleanup after self-update has to run while the lock is held, so two launchers never
         // delete each other's files.
         TuCapNhat.DonDongCoNhieuTep(thuMucExe);
-        TuCapNhat.DonBanCu(thuMucExe, giu.ThuMucLauncher);
+        TuCapNhat.DonBanCu(thuMucExe, g.ThuMucLauncher);
         TuCapNhat.DonBanSaoCu(Environment.ProcessPath!);
         List<string> tagGhim = [];
-        TuCapNhat.ApGiaoDienCho(Path.Combine(giu.ThuMucLauncher, "giao-dien"));
+        TuCapNhat.ApGiaoDienCho(Path.Combine(g.ThuMucLauncher, "giao-dien"));
         // tagGhim is filled by Nap and then handed to the main window, so the order of these two
         // lines matters.
-        GoiGiaoDien gd = GoiGiaoDien.Nap(ts.GiaoDien, giu.ThuMucLauncher, tagGhim, exe);     // toàn bộ thiết kế — đổi thiết kế / build = đổi thư mục này
-        CuaSoChinh cs = new(ts, giu, gd, exe, tagGhim);
+        GoiGiaoDien gd = GoiGiaoDien.Nap(ts.GiaoDien, g.ThuMucLauncher, tagGhim, exe);     // toàn bộ thiết kế — đổi thiết kế / build = đổi thư mục này
+        CuaSoChinh cs = new(ts, g, gd, exe, tagGhim);
         // Wine không nằm trong danh sách WebView2 chính thức hỗ trợ. Trên máy Wine, dùng
         // trình duyệt của hệ điều hành thay cho nhân WebView2; Windows vẫn giữ luồng nhúng.
         string? heWine = HeMayWine();
         // The embedded browser is used only off Wine and when a WebView2 runtime reports a
         // version. Otherwise every page open goes to the fallback below.
         Game.MoTrangNhung = heWine is null && CoWebView2()
-            ? (u, tieuDe, nguyen) => WebNhung.Mo(cs, cs.GiaoDienHienTai, u, tieuDe, giu.DuLieu, nguyen)        // HTML/CSS/JS trong launcher (WebView2); nguyên trang = để nguyên trang web, chỉ chỉnh cửa sổ
+            ? (u, tieuDe, nguyen) => WebNhung.Mo(cs, cs.GiaoDienHienTai, u, tieuDe, g.DuLieu, nguyen)        // HTML/CSS/JS trong launcher (WebView2); nguyên trang = để nguyên trang web, chỉ chỉnh cửa sổ
             // Máy không có WebView2 (XP, Wine) — mở trang bằng trình duyệt của máy thay vì bung nhân trình duyệt vào.
             // winebrowser.exe là thành phần chuẩn của Wine.
             : (u, tieuDe, nguyen) =>
@@ -108,10 +108,10 @@ static class Program
         if (ThuMucGame.TaiVaoDuoc(thuMucExe, exe)) return thuMucExe; // launcher cạnh game → game ở chính đó
         // An existing PrilaNia folder next to the exe takes precedence over the remembered path
         // and skips the question.
-        string cablKiem = Path.Combine(thuMucExe, "PrilaNia");
+        string thuMucPrila = Path.Combine(thuMucExe, "PrilaNia");
         string nho = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                   "SolleRia", "thu-muc-game.txt");
-        if (!Directory.Exists(cablKiem) && File.Exists(nho))
+        if (!Directory.Exists(thuMucPrila) && File.Exists(nho))
         {
             string luu = File.ReadAllText(nho).Trim();
             // The remembered path is trusted only if it still passes LaGoc. A moved or deleted
@@ -119,11 +119,11 @@ static class Program
             if (ThuMucGame.LaGoc(luu)) return luu;
         }
         GoiGiaoDien gd = GoiGiaoDien.Nap(ts.GiaoDien, Path.Combine(thuMucExe, "launcher"), null, exe);
-        if (Directory.Exists(cablKiem) || HopThoaiLC.Hoi(null, gd, "Tải game PrilaNia",
+        if (Directory.Exists(thuMucPrila) || HopThoaiLC.Hoi(null, gd, "Tải game PrilaNia",
             "Thư mục này đã có tệp khác:\r\n" + thuMucExe
             + "\r\n\r\nTạo thư mục PrilaNia cạnh đây và tải game vào đó? (launcher được chép vào PrilaNia và chạy từ đó)"
             + "\r\n\r\nKhông = chọn thư mục game có sẵn hoặc một thư mục trống."))
-        { ChayTu(cablKiem, exe, ts); return null; }
+        { ChayTu(thuMucPrila, exe, ts); return null; }
         using FolderBrowserDialog chon = new()
         {
             Description = "Chọn thư mục game có sẵn (có element\\elementclient.exe) hoặc một thư mục trống để tải game vào",
@@ -133,18 +133,18 @@ static class Program
         // null.
         while (chon.ShowDialog() == DialogResult.OK)
         {
-            string chn = chon.SelectedPath;
-            if (ThuMucGame.LaGoc(chn))
+            string daChon = chon.SelectedPath;
+            if (ThuMucGame.LaGoc(daChon))
             {
                 // Failing to remember the choice is not fatal; the chosen folder is still used
                 // this run.
-                try { Directory.CreateDirectory(Path.GetDirectoryName(nho)!); File.WriteAllText(nho, chn); }
+                try { Directory.CreateDirectory(Path.GetDirectoryName(nho)!); File.WriteAllText(nho, daChon); }
                 catch (Exception) { }
-                return chn;
+                return daChon;
             }
             // An empty or loadable folder gets a copy of the launcher, which is restarted from
             // there; this process then ends.
-            if (ThuMucGame.TaiVaoDuoc(chn)) { ChayTu(chn, exe, ts); return null; }
+            if (ThuMucGame.TaiVaoDuoc(daChon)) { ChayTu(daChon, exe, ts); return null; }
             MessageBox.Show("Thư mục này có tệp khác và không phải thư mục game — chọn thư mục game hoặc một thư mục trống.",
                 "Launcher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
@@ -261,7 +261,8 @@ static class Program
         catch (Exception e) { sb.Append("webview2=loi ").Append(e.GetType().Name).Append(": ").Append(e.Message).Append("\r\n"); }
         File.WriteAllText(tep, sb.ToString(), new System.Text.UTF8Encoding(false));
         return 0;
-    }}
+    }
+}
 
 /// <summary>Cửa sổ trang trong launcher — trang/HTML/CSS/JS player chỉ hiện bên trong cửa sổ này, không bung trình duyệt ngoài.</summary>
 sealed class WebNhung : Form
@@ -273,11 +274,10 @@ sealed class WebNhung : Form
         // Port 9 is the discard service, so any request that skips the pinned channel below fails
         // instead of reaching the network. Only loopback bypasses it. The host argument is not
         // used.
-        const string xoaDau = "--proxy-server=http://127.0.0.1:9 --proxy-bypass-list=<-loopback>"
+        return "--proxy-server=http://127.0.0.1:9 --proxy-bypass-list=<-loopback>"
                             + " --disable-background-networking --disable-component-update --disable-sync --no-pings"
                             + " --dns-prefetch-disable --disable-domain-reliability --disable-client-side-phishing-detection"
                             + " --no-first-run --disable-features=msSmartScreenProtection,msEdgeEnhanceSecurityMode";
-        return xoaDau;
     }
     /// <summary>Thư mục dữ liệu riêng theo máy — ký tự ngoài chữ, số, '.', '-' đổi thành '_'.</summary>
     private static string ThuMucMay(string duLieu, string may)
@@ -432,8 +432,8 @@ sealed class WebNhung : Form
                 // Allowed non-HTTPS requests return without a response and load normally. Every
                 // other request goes through the deferral: it is either fetched over the pinned
                 // channel or answered with a 502.
-                if (ChoPhep(e.Request.Uri) && Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out Uri? cb)
-                    && cb.Scheme != "https") return; // chỉ HTTPS đi qua kênh ghim của launcher
+                if (ChoPhep(e.Request.Uri) && Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out Uri? u)
+                    && u.Scheme != "https") return; // chỉ HTTPS đi qua kênh ghim của launcher
                 using var ho = e.GetDeferral();
                 try
                 {
