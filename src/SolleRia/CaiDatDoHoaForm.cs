@@ -18,9 +18,9 @@ public sealed class CaiDatDoHoaForm : HopThoaiLC
         dtGame.TryGetValue("card", out var card);
         // Converts bytes to GiB, e.g. 17179869184 / 1024³ = 16, shown as "16".
         var ram = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024.0 / 1024 / 1024;
-        var nhanHead = TaoNhan(Environment.OSVersion.VersionString + " · RAM " + ram.ToString("0.#") + " GB" + (string.IsNullOrWhiteSpace(card) ? "" : " · " + card.Trim()), true);
-        nhanHead.Location = new Point(P(16), P(12));
-        Than.Controls.Add(nhanHead);
+        var nhanDau = TaoNhan(Environment.OSVersion.VersionString + " · RAM " + ram.ToString("0.#") + " GB" + (string.IsNullOrWhiteSpace(card) ? "" : " · " + card.Trim()), true);
+        nhanDau.Location = new Point(P(16), P(12));
+        Than.Controls.Add(nhanDau);
 
         // Tầng trái: tùy chỉnh từng mức
         var i = 0;
@@ -52,7 +52,7 @@ public sealed class CaiDatDoHoaForm : HopThoaiLC
         var nhanPG = TaoNhan("Độ phân giải game", false); nhanPG.Location = new Point(P(420), P(48 + j * 30 + 8));
         _phanGiai = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = gd.Mau("nen_o", "chu"), ForeColor = gd.Mau("chu_hop", "chu"), Location = new Point(P(420), P(48 + j * 30 + 32)), Width = P(220) };
         _phanGiai.Items.Add("Giữ như game đang dùng");
-        var man = System.Windows.Forms.Screen.PrimaryScreen!.Bounds.Size;
+        var man = Screen.PrimaryScreen!.Bounds.Size;
         var kich = new List<Size>
         {
             new(1024, 768), new(1280, 720), new(1280, 800), new(1280, 1024), new(1366, 768),
@@ -73,10 +73,8 @@ public sealed class CaiDatDoHoaForm : HopThoaiLC
         {
             var nut = TaoNut(mucTen, false, khoa == "" ? 90 : 74);
             nut.Location = new Point(x, y);
-            var kn = khoa;
-            // kn is a per-loop copy; an empty key means the preset name comes from DoHoa.DeXuat()
-            // at click time.
-            nut.Click += (_, _) => ApMau(kn == "" ? DoHoa.DeXuat() : kn);
+            // An empty key means the preset name comes from DoHoa.DeXuat() at click time.
+            nut.Click += (_, _) => ApMau(khoa == "" ? DoHoa.DeXuat() : khoa);
             Than.Controls.Add(nut);
             x += nut.Width + P(8);
         }
@@ -111,9 +109,9 @@ public sealed class CaiDatDoHoaForm : HopThoaiLC
         {
             // Splits on the same '×' used to build the item text; the two formats must stay in
             // step or int.Parse throws.
-            var goc = _phanGiai.SelectedItem!.ToString()!.Split('×');
-            _c.Rong = int.Parse(goc[0].Trim());
-            _c.Cao = int.Parse(goc[1].Trim());
+            var phan = _phanGiai.SelectedItem!.ToString()!.Split('×');
+            _c.Rong = int.Parse(phan[0].Trim());
+            _c.Cao = int.Parse(phan[1].Trim());
             var man = Screen.PrimaryScreen!.Bounds.Size;
             // The size is compared with the screen only when FullScreenSelect is ticked, which the
             // dialog treats as windowed mode; this indexer throws if that key is not a checkbox in

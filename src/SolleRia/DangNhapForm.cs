@@ -73,7 +73,7 @@ public sealed class DangNhapForm : HopThoaiLC {
         AcceptButton = _nutDangNhap;
         CancelButton = _nutThoi;
         // If an account name was remembered, focus starts in the password box.
-        Shown += (s, e) => (_tk.Text.Length > 0 ? (Control)_mk : _tk).Focus();
+        Shown += (s, e) => (_tk.Text.Length > 0 ? _mk : _tk).Focus();
         // Keeps the dialog open while a request is in flight, including Escape, the close box and
         // Alt+F4, so the form and its controls stay alive until the awaited call returns.
         FormClosing += (s, e) => { if (_dangGui) e.Cancel = true; };

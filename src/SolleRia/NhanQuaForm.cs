@@ -1,5 +1,3 @@
-using SolleRia;
-
 namespace SolleRia
 {
     /// <summary>
@@ -32,7 +30,7 @@ namespace SolleRia
             Padding = new Padding(1);
 
             // ---- thanh tiêu đề ----
-            var tt = new Panel
+            var thanhTieuDe = new Panel
             {
                 Dock = DockStyle.Top,
                 Height = P(34),
@@ -65,10 +63,10 @@ namespace SolleRia
             {
                 if (e.Button == MouseButtons.Left) VeLop.Keo(this);
             };
-            tt.MouseDown += keoCuaSo;
+            thanhTieuDe.MouseDown += keoCuaSo;
             nhan.MouseDown += keoCuaSo;
-            tt.Controls.Add(nhan);
-            tt.Controls.Add(dong);
+            thanhTieuDe.Controls.Add(nhan);
+            thanhTieuDe.Controls.Add(dong);
 
             // ---- thân ----
             Than = new Panel
@@ -83,7 +81,7 @@ namespace SolleRia
             // first and the title bar after it; the title bar is then laid out first at the top,
             // and the body fills only what is left below it.
             Controls.Add(Than);   // Fill trước, rồi mới tới phần trên
-            Controls.Add(tt);
+            Controls.Add(thanhTieuDe);
 
             // The body size is given at 96 DPI and scaled here; 34 is the title bar height, and
             // the extra 2 covers the 1-pixel border padding on each side. For example, at 144 DPI
@@ -294,7 +292,7 @@ namespace SolleRia
             var nhanMk = TaoNhan("Mật khẩu"); nhanMk.Location = new Point(0, P(90));
             _mk = TaoO(true); _mk.Location = new Point(P(110), P(86)); _mk.Width = P(290);
 
-            var nho = new CheckBox
+            _nho = new CheckBox
             {
                 Text = "Nhớ tài khoản (không nhớ mật khẩu)",
                 AutoSize = true,
@@ -303,15 +301,14 @@ namespace SolleRia
                 Location = new Point(P(110), P(120)),
                 Checked = !string.IsNullOrEmpty(tt.TaiKhoan),
             };
-            nho.FlatAppearance.BorderColor = gd.Mau("vien_hop");
-            nho.FlatAppearance.CheckedBackColor = gd.Mau("nhan");
-            _nho = nho;
+            _nho.FlatAppearance.BorderColor = gd.Mau("vien_hop");
+            _nho.FlatAppearance.CheckedBackColor = gd.Mau("nhan");
 
             _nutDangNhap = TaoNut("Đăng nhập", true, 130);
             _nutDangNhap.Location = new Point(P(270), P(160));
             _nutDangNhap.Click += async (s, e) => await DangNhap();
 
-            _dangNhap.Controls.AddRange(new Control[] { nhanGt, nhanTk, _tk, nhanMk, _mk, nho, _nutDangNhap });
+            _dangNhap.Controls.AddRange(new Control[] { nhanGt, nhanTk, _tk, nhanMk, _mk, _nho, _nutDangNhap });
 
             // ============ bước đổi quà ============
             _qua = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, Visible = false };
