@@ -64,7 +64,7 @@ namespace SolleRia
                 GoiGiaoDien g = Dung(TimGocSkin(a[1]) ?? a[1], ra,
                     a.Length > 3 ? a[3] : null, a.Length > 4 ? a[4] : null);
                 File.WriteAllText(Path.Combine(ra, "dung.log"),
-                    "Đã dựng gói giao diện: " + g.Vung.Count + " vùng.\r\n", System.Text.UTF8Encoding.UTF8);
+                    "Đã dựng gói giao diện: " + g.Vung.Count + " vùng.\r\n", System.Text.Encoding.UTF8);
                 return 0;
             }
             catch (Exception loi)
@@ -75,7 +75,7 @@ namespace SolleRia
                     // The output folder may not exist yet if the failure came before Dung created
                     // it, so it is made here so the log can be written.
                     Directory.CreateDirectory(ra);
-                    File.WriteAllText(Path.Combine(ra, "dung.log"), loi.ToString(), System.Text.UTF8Encoding.UTF8);
+                    File.WriteAllText(Path.Combine(ra, "dung.log"), loi.ToString(), System.Text.Encoding.UTF8);
                 }
                 catch (Exception) { }
                 return 1;
@@ -90,13 +90,13 @@ namespace SolleRia
             Dictionary<string, byte[]> skin = DocZip(zip);
             Func<string, Bitmap> lay = ten =>
             {
-                byte[] okt;
+                byte[] duLieu;
                 // Lookup ignores case and uses only the entry's file name (see DocZip), so a name
                 // is found in any folder inside the zip.
-                if (!skin.TryGetValue(ten, out okt)) throw new FileNotFoundException("Skin gốc thiếu " + ten);
+                if (!skin.TryGetValue(ten, out duLieu)) throw new FileNotFoundException("Skin gốc thiếu " + ten);
                 // The Bitmap copy is made before the stream closes; an Image from FromStream needs
                 // its stream open for as long as it lives.
-                using (MemoryStream ms = new MemoryStream(okt))
+                using (MemoryStream ms = new MemoryStream(duLieu))
                 using (Image anh = Image.FromStream(ms)) return new Bitmap(anh);
             };
 
@@ -209,14 +209,14 @@ namespace SolleRia
             };
             // Frames are sorted left to right, not in the order of tenKhung, so NutNho[i] takes
             // the i-th frame from the left.
-            List<Rectangle> no = tenKhung.Where(khung.ContainsKey).Select(n => khung[n])
+            List<Rectangle> khungNho = tenKhung.Where(khung.ContainsKey).Select(n => khung[n])
                 .OrderBy(r => r.X).ToList();
             // If any of the 8 frames is missing, every frame falls back to a fixed row, so found
             // and default positions never mix; the i-th starts at x=302+89*i (e.g. i=3 → 569).
-            if (no.Count != tenKhung.Length)
-                no = Enumerable.Range(0, 8).Select(i => new Rectangle(302 + i * 89, 374, 89, 37)).ToList();
+            if (khungNho.Count != tenKhung.Length)
+                khungNho = Enumerable.Range(0, 8).Select(i => new Rectangle(302 + i * 89, 374, 89, 37)).ToList();
 
-            AnhGd git = new AnhGd
+            AnhGd anhNutNho = new AnhGd
             {
                 Thuong = luu("1button-bg.png"),
                 Tro = luu("1button-focused.png"),
@@ -225,19 +225,19 @@ namespace SolleRia
             };
             for (int i = 0; i < NutNho.Length; i++)
             {
-                // Needs no.Count >= NutNho.Length; both are 8 here.
-                Rectangle k = no[i];
+                // Needs khungNho.Count >= NutNho.Length; both are 8 here.
+                Rectangle k = khungNho[i];
                 g.Vung.Add(new VungGd
                 {
                     Id = NutNho[i], Loai = "nut",
                     X = k.X + (k.Width - 88) / 2, Y = k.Y + (k.Height - 39) / 2,
-                    Rong = 88, Cao = 39, Anh = git, CoChu = 13.5f, Dam = true,
+                    Rong = 88, Cao = 39, Anh = anhNutNho, CoChu = 13.5f, Dam = true,
                     MauChu = "chu_nut"
                 });
             }
 
             Rectangle nutMini = Lay(khung, "Minimize", new Rectangle(1037, 322, 39, 44));
-            Rectangle x = Lay(khung, "Closebox", new Rectangle(1076, 303, 42, 48));
+            Rectangle nutDong = Lay(khung, "Closebox", new Rectangle(1076, 303, 42, 48));
             g.Vung.Add(new VungGd
             {
                 Id = "thu_nho", Loai = "nut", X = nutMini.X + (nutMini.Width - 44) / 2,
@@ -247,8 +247,8 @@ namespace SolleRia
             });
             g.Vung.Add(new VungGd
             {
-                Id = "dong", Loai = "nut", X = x.X + (x.Width - 44) / 2,
-                Y = x.Y + (x.Height - 43) / 2, Rong = 44, Cao = 43,
+                Id = "dong", Loai = "nut", X = nutDong.X + (nutDong.Width - 44) / 2,
+                Y = nutDong.Y + (nutDong.Height - 43) / 2, Rong = 44, Cao = 43,
                 Anh = new AnhGd { Thuong = luu("xbutton-bg.png"),
                     Tro = luu("xbutton-hover.png"), Bam = luu("xbutton-clicked.png") }
             });
@@ -273,9 +273,9 @@ namespace SolleRia
             }
 
             Rectangle browser = Lay(khung, "UpdateBrowser", new Rectangle(328, 428, 665, 185));
-            int rongTour = 196;
-            g.Vung.Add(new VungGd { Id = "tin", Loai = "tin", X = browser.X, Y = browser.Y, Rong = browser.Width - rongTour - 8, Cao = browser.Height, CoChu = 13f });
-            g.Vung.Add(new VungGd { Id = "may_chu", Loai = "may_chu", X = browser.Right - rongTour, Y = browser.Y, Rong = rongTour, Cao = browser.Height, CoChu = 13f });
+            int rongMayChu = 196;
+            g.Vung.Add(new VungGd { Id = "tin", Loai = "tin", X = browser.X, Y = browser.Y, Rong = browser.Width - rongMayChu - 8, Cao = browser.Height, CoChu = 13f });
+            g.Vung.Add(new VungGd { Id = "may_chu", Loai = "may_chu", X = browser.Right - rongMayChu, Y = browser.Y, Rong = rongMayChu, Cao = browser.Height, CoChu = 13f });
 
             string wav = Path.Combine(client, AmThanh);
             if (File.Exists(wav))
@@ -357,11 +357,11 @@ namespace SolleRia
                 foreach (XElement e in cua.Descendants())
                 {
                     string ten = (string)e.Attribute("Name");
-                    string khung = (string)e.Attribute("MapColor");
-                    if (ten == null || khung == null) continue;
+                    string mauMap = (string)e.Attribute("MapColor");
+                    if (ten == null || mauMap == null) continue;
                     // A non-numeric MapColor throws, and the catch below then drops every
                     // remaining element; colours already read are kept.
-                    int[] p = khung.Split(',').Select(x => int.Parse(x.Trim())).ToArray();
+                    int[] p = mauMap.Split(',').Select(x => int.Parse(x.Trim())).ToArray();
                     // Values with other than 3 parts are ignored. FromArgb throws for values above
                     // 255, which also ends the reading.
                     if (p.Length == 3) kq[ten] = Color.FromArgb(p[0], p[1], p[2]);
@@ -529,10 +529,10 @@ namespace SolleRia
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 p.AddEllipse(giua - rim2, tam - rim2, rim2 * 2, rim2 * 2);
-                using (PathGradientBrush tour = new PathGradientBrush(p)
+                using (PathGradientBrush toMau = new PathGradientBrush(p)
                 { CenterColor = sang(dac, 0.62), SurroundColors = new[] { dac },
                   CenterPoint = new PointF(giua - rim2 * 0.2f, tam - rim2 * 0.25f) })
-                    g.FillPath(tour, p);
+                    g.FillPath(toMau, p);
                 using (GraphicsPath lo = new GraphicsPath())
                 {
                     RectangleF hinh = new RectangleF(giua - rim2 * 0.62f, tam - rim2 * 0.9f, rim2 * 1.24f, rim2 * 0.78f);
