@@ -743,8 +743,8 @@ public sealed class BoCapNhat
             var pck = nhom.Key;
             if (!File.Exists(pck))
             {
-                const string moi = "Thiếu một phần dữ liệu trò chơi — bấm Sửa lỗi tệp để tải lại giúp mình nhé.";
-                if (!kq.Loi.Contains(moi)) kq.Loi.Add(moi);
+                const string thieuGoi = "Thiếu một phần dữ liệu trò chơi — bấm Sửa lỗi tệp để tải lại giúp mình nhé.";
+                if (!kq.Loi.Contains(thieuGoi)) kq.Loi.Add(thieuGoi);
                 continue;
             }
             Dictionary<string, byte[]> lo;

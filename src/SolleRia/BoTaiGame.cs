@@ -95,7 +95,7 @@ public sealed class BoTaiGame
     /// Kiểm kích thước trước, rồi băm sha256 từng tệp với đệm lớn.
     private Task<List<MucTai>> KiemTep(List<MucTai> ds, CheDoTai cd, CancellationToken huy) => Task.Run(() =>
     {
-        var cl = new List<KeyValuePair<MucTai, string>>();
+        var canBam = new List<KeyValuePair<MucTai, string>>();
         var loi = new List<MucTai>();
         var goi = GoiDaVa.Doc(_goc);
         foreach (var m in ds)
@@ -103,16 +103,16 @@ public sealed class BoTaiGame
             var p = _goc.DuongTep(m.DuongDan)!;
             var co = File.Exists(p);
             if (m.ChiKhiThieu && co) continue;
-            var dd = co ? new FileInfo(p).Length : -1;
+            var dai = co ? new FileInfo(p).Length : -1;
             // A file whose size matches the locally recorded package entry counts as present even
             // if it differs from the list size; its hash may then match either sha.
-            var dungGoi = co && goi.TryGetValue(m.DuongDan.Replace('\\', '/'), out var mucGoi) && mucGoi.KichThuoc == dd;
-            if (!co || (dd != m.KichThuoc && !dungGoi)) loi.Add(m);
-            else if (cd != CheDoTai.SuaNhanh) { if (m.KichThuoc == 0 && IsShaRong(m)) continue; cl.Add(new(m, p)); }
+            var dungGoi = co && goi.TryGetValue(m.DuongDan.Replace('\\', '/'), out var mucGoi) && mucGoi.KichThuoc == dai;
+            if (!co || (dai != m.KichThuoc && !dungGoi)) loi.Add(m);
+            else if (cd != CheDoTai.SuaNhanh) { if (m.KichThuoc == 0 && LaShaRong(m)) continue; canBam.Add(new(m, p)); }
         }
-        BatDau(ViecKiem, cl.Sum(x => x.Key.KichThuoc), cl.Count, 0);
+        BatDau(ViecKiem, canBam.Sum(x => x.Key.KichThuoc), canBam.Count, 0);
         using var bao = new System.Threading.Timer(_ => Bao(), null, 250, 250);
-        foreach (var (m, p) in cl)
+        foreach (var (m, p) in canBam)
         {
             huy.ThrowIfCancellationRequested();
             _muc = m.DuongDan;
@@ -128,7 +128,7 @@ public sealed class BoTaiGame
         return loi;
     }, huy);
 
-    private static bool IsShaRong(MucTai m) => string.Equals(m.Sha256, ShaRong, StringComparison.OrdinalIgnoreCase);
+    private static bool LaShaRong(MucTai m) => string.Equals(m.Sha256, ShaRong, StringComparison.OrdinalIgnoreCase);
 
     private string BamTep(string p, CancellationToken huy)
     {
@@ -147,7 +147,7 @@ public sealed class BoTaiGame
         Directory.CreateDirectory(_goc.ThuMucTai);
         // Empty entries with the empty-content hash are written directly as zero-byte files and
         // removed from the download list.
-        foreach (var m in can.Where(x => x.KichThuoc == 0 && IsShaRong(x)).ToList())
+        foreach (var m in can.Where(x => x.KichThuoc == 0 && LaShaRong(x)).ToList())
         { var d = _goc.DuongTep(m.DuongDan)!; Directory.CreateDirectory(Path.GetDirectoryName(d)!); File.WriteAllBytes(d + BoCapNhat.DuoiTaiMoi, Array.Empty<byte>()); DoiTen(d + BoCapNhat.DuoiTaiMoi, d); kq.DaAp++; can.Remove(m); }
         // Cùng nội dung = cùng sha = một gz, dù khác đường dẫn
         var gom = can.GroupBy(m => m.Sha256.ToLowerInvariant()).Select(g => g.ToList()).OrderByDescending(g => KichNen(g[0])).ToList();

@@ -47,11 +47,11 @@ public static class TaiDai
 
         // Each range is ceil(size / n) bytes; e.g. 100 MiB over 5 gives 20 MiB, and the last range
         // is cut at kichNen - 1.
-        var cai = (kichNen + n - 1) / n;
+        var coDai = (kichNen + n - 1) / n;
         var dai = new Task[n];
         for (var i = 0; i < n; i++)
         {
-            long lo = i * cai, hi = Math.Min(kichNen, lo + cai) - 1;
+            long lo = i * coDai, hi = Math.Min(kichNen, lo + coDai) - 1;
             // tiếp tục: dải đã đủ cỡ thì TaiLuong không đụng mạng nữa — chỉ ghép lại
             var tam = tepDich + ".part." + i;
             // All ranges start at once; ketNoi limits how many actually hold a connection.
@@ -59,15 +59,15 @@ public static class TaiDai
         }
         await Task.WhenAll(dai).ConfigureAwait(false);
 
-        var tam2 = tepDich + ".ghep";
-        XoaTep(tam2);                          // .ghep cố định — tiến trình chết ngang lần trước có thể để lại
+        var ghep = tepDich + ".ghep";
+        XoaTep(ghep);                          // .ghep cố định — tiến trình chết ngang lần trước có thể để lại
         // Parts are appended in index order so each lands at its own offset.
-        using (var ra = new FileStream(tam2, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
+        using (var ra = new FileStream(ghep, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
             for (var i = 0; i < n; i++)
                 using (var vao = new FileStream(tepDich + ".part." + i, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20))
                     await vao.CopyToAsync(ra, 1 << 20, huy).ConfigureAwait(false);
-        if (new FileInfo(tam2).Length != kichNen) { XoaTep(tam2); throw new IOException("ghép dải không đủ cỡ " + Path.GetFileName(tepDich) + "."); }
-        File.Move(tam2, tepDich, true);
+        if (new FileInfo(ghep).Length != kichNen) { XoaTep(ghep); throw new IOException("ghép dải không đủ cỡ " + Path.GetFileName(tepDich) + "."); }
+        File.Move(ghep, tepDich, true);
         // Parts are deleted only after the move, so a failed merge leaves them for the next
         // resume.
         for (var i = 0; i < n; i++) XoaTep(tepDich + ".part." + i);
