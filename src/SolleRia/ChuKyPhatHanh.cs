@@ -270,7 +270,7 @@ public sealed class ChungChiGhim
         catch (ArgumentException) { return false; }
     }
 
-    public static List<(string Ten, string Vantay, bool La_CA)>? DocDeXem(byte[]? b)
+    public static List<(string Ten, string VanTay, bool LaCa)>? DocDeXem(byte[]? b)
     {
         if (b is null || b.Length == 0) return null;
         var danh = new List<X509Certificate2>();

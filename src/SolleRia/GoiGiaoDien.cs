@@ -518,7 +518,7 @@ namespace SolleRia
             }
         }
 
-        public VungGd Vung1(string id)
+        public VungGd TimVung(string id)
         {
             return Vung.FirstOrDefault(v => v.Id == id);
         }

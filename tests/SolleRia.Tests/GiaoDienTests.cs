@@ -52,7 +52,7 @@ public class GiaoDienTests
         Assert.Equal(g.Vung.Count, g2.Vung.Count);
         Assert.Equal("ha-noi", g2.MayChu.MacDinh);
         Assert.Equal("https://a/va/manifest.json", g2.MayChu.Manifest);
-        Assert.Equal(15f, g2.Vung1("tieu_de").CoChu);
+        Assert.Equal(15f, g2.TimVung("tieu_de").CoChu);
         Assert.Throws<InvalidDataException>(() => GoiGiaoDien.Doc(TroGiup.Chu("{\"loai\":\"khac\"}")));
         Assert.Throws<InvalidDataException>(() => GoiGiaoDien.Doc(TroGiup.Chu("{\"loai\":\"lc-giao-dien\",\"phien_ban_dinh_dang\":2}")));
     }

@@ -76,10 +76,10 @@ public class KhoiDongTests
 
         var gd = GoiGiaoDien.Nap(ra, TroGiup.ThuMucTam(), null);
         Assert.Equal(new Size(1200, 800), gd.KichThuoc);
-        var vao = gd.Vung1("vao_game");
+        var vao = gd.TimVung("vao_game");
         Assert.Equal((940, 540, 120, 120), (vao.X, vao.Y, vao.Rong, vao.Cao));   // giữa khung Play của XML
-        Assert.Equal(new Rectangle(300, 400, 600 - 196 - 8, 180), new Rectangle(gd.Vung1("tin").X, gd.Vung1("tin").Y, gd.Vung1("tin").Rong, gd.Vung1("tin").Cao));
-        Assert.Equal(302, gd.Vung1("dang_ky").X);                              // thiếu khung nút nhỏ → hàng mặc định
+        Assert.Equal(new Rectangle(300, 400, 600 - 196 - 8, 180), new Rectangle(gd.TimVung("tin").X, gd.TimVung("tin").Y, gd.TimVung("tin").Rong, gd.TimVung("tin").Cao));
+        Assert.Equal(302, gd.TimVung("dang_ky").X);                              // thiếu khung nút nhỏ → hàng mặc định
         Assert.NotNull(gd.Anh(vao.Anh.Thuong));
         Assert.Equal("https://127.0.0.1:8443/va/manifest.json", gd.MayChu.Manifest);
 
