@@ -63,20 +63,20 @@ internal static class GoiNen
     {
         var goc = File.ReadAllBytes(tepGoc);
         var nen = NenBrotli(goc);
-        var nc = new byte[MienNonce.Length + nonceDich.Length];
-        Buffer.BlockCopy(MienNonce, 0, nc, 0, MienNonce.Length);
-        Buffer.BlockCopy(nonceDich, 0, nc, MienNonce.Length, nonceDich.Length);
+        var vaoHmac = new byte[MienNonce.Length + nonceDich.Length];
+        Buffer.BlockCopy(MienNonce, 0, vaoHmac, 0, MienNonce.Length);
+        Buffer.BlockCopy(nonceDich, 0, vaoHmac, MienNonce.Length, nonceDich.Length);
         // The package nonce is the first 16 bytes of HMAC(key, domain + data nonce), so the same
         // key never reuses the data layer's keystream.
-        var th = new byte[16]; Buffer.BlockCopy(HMACSHA256.HashData(khoa, nc), 0, th, 0, 16);
-        MaHoaCtr.Xor(khoa, th, 0, nen, 0, nen.Length);
+        var nonceGoi = new byte[16]; Buffer.BlockCopy(HMACSHA256.HashData(khoa, vaoHmac), 0, nonceGoi, 0, 16);
+        MaHoaCtr.Xor(khoa, nonceGoi, 0, nen, 0, nen.Length);
         var dau = new byte[CoDau];
         Buffer.BlockCopy(Dau, 0, dau, 0, 4);
         BitConverter.TryWriteBytes(dau.AsSpan(4), khoaSo);
         // The original size is later used to reject output that is too long or too short.
         BitConverter.TryWriteBytes(dau.AsSpan(8), (long)goc.Length);
         Buffer.BlockCopy(nonceDich, 0, dau, 16, 16);
-        Buffer.BlockCopy(th, 0, dau, 32, 16);
+        Buffer.BlockCopy(nonceGoi, 0, dau, 32, 16);
         Buffer.BlockCopy(Convert.FromHexString(shaDich), 0, dau, 48, 32);
         using var fs = new FileStream(ra, FileMode.Create, FileAccess.Write, FileShare.None);
         fs.Write(dau, 0, CoDau);
@@ -94,9 +94,9 @@ internal static class GoiNen
         {
             // isFinalBlock is true on every call because all input is already present; the loop
             // only drains output in 1 MB chunks.
-            trangThai = enc.Compress(input, chunk, out var giaTieu, out var giaSinh, isFinalBlock: true);
-            ms.Write(chunk, 0, giaSinh);
-            input = input.Slice(giaTieu);
+            trangThai = enc.Compress(input, chunk, out var daTieu, out var daSinh, isFinalBlock: true);
+            ms.Write(chunk, 0, daSinh);
+            input = input.Slice(daTieu);
         }
         while (trangThai != OperationStatus.Done);
         return ms.ToArray();
@@ -111,17 +111,17 @@ internal static class GoiNen
             // Layers unwrap outside-in: AES-CTR with the package nonce, Brotli, then CTR with the
             // data nonce on the output.
             using var br = new BrotliStream(new LuongCtr(goi, khoa, d.NonceGoi), CompressionMode.Decompress);
-            long nhan = 0; int dem2;
-            while ((dem2 = br.Read(dem, 0, dem.Length)) > 0)
+            long nhan = 0; int doc;
+            while ((doc = br.Read(dem, 0, dem.Length)) > 0)
             {
                 // Output is checked against the declared size before writing, so extra data never
                 // reaches the output stream.
-                if (dem2 > d.CoGoc - nhan) throw new InvalidDataException("gói nén dài hơn khai báo.");
+                if (doc > d.CoGoc - nhan) throw new InvalidDataException("gói nén dài hơn khai báo.");
                 // The data-layer keystream position is the count of bytes already produced, so
                 // chunk sizes have no effect.
-                MaHoaCtr.Xor(khoa, d.NonceDich, nhan, dem, 0, dem2);
-                ra.Write(dem, 0, dem2);
-                nhan += dem2;
+                MaHoaCtr.Xor(khoa, d.NonceDich, nhan, dem, 0, doc);
+                ra.Write(dem, 0, doc);
+                nhan += doc;
             }
             if (nhan != d.CoGoc) throw new InvalidDataException("gói nén ngắn hơn khai báo.");
         }

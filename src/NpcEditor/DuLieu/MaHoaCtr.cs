@@ -23,16 +23,16 @@ internal static class MaHoaCtr
         var ks = new byte[CoKhoi];
         // Example: viTri 37 starts at block 2, byte 5 of its keystream.
         long khoi = viTri / CoKhoi;
-        int bu = (int)(viTri % CoKhoi);
+        int trongKhoi = (int)(viTri % CoKhoi);
         int stop = off + len;
         for (int i = off; i < stop;)
         {
             DatDem(dem, nonce, khoi);
             enc.TransformBlock(dem, 0, CoKhoi, ks, 0);
-            for (; bu < CoKhoi && i < stop; bu++, i++)
-                buf[i] ^= ks[bu];
+            for (; trongKhoi < CoKhoi && i < stop; trongKhoi++, i++)
+                buf[i] ^= ks[trongKhoi];
             // Only the first block begins mid-block; later blocks start at byte 0.
-            bu = 0; khoi++;
+            trongKhoi = 0; khoi++;
         }
     }
 
