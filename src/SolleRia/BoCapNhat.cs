@@ -372,7 +372,7 @@ public sealed class BoCapNhat
         var dich = v.Dich + DuoiDung;
         const int kich = 1 << 20;
         var dem = new byte[kich];
-        var o2 = new byte[kich];
+        var dongKhoa = new byte[kich];
         var ok = false;
         try
         {
@@ -386,13 +386,13 @@ public sealed class BoCapNhat
                     while ((n = fs.Read(dem, 0, kich)) > 0)
                     {
                         huy.ThrowIfCancellationRequested();
-                        Array.Clear(o2, 0, n);
+                        Array.Clear(dongKhoa, 0, n);
                         // Removing the old key and applying the new one are both XORs, so the two
-                        // keystreams are combined into o2 first and then applied to the data once.
-                        // o2 is cleared before each block because Xor accumulates into it.
-                        MaHoaCtr.Xor(k1, v.Cu.Value, muc, o2, 0, n);
-                        MaHoaCtr.Xor(k2, v.Moi.Value, muc, o2, 0, n);
-                        for (var i = 0; i < n; i++) dem[i] ^= o2[i];
+                        // keystreams are combined into dongKhoa first and then applied to the data once.
+                        // dongKhoa is cleared before each block because Xor accumulates into it.
+                        MaHoaCtr.Xor(k1, v.Cu.Value, muc, dongKhoa, 0, n);
+                        MaHoaCtr.Xor(k2, v.Moi.Value, muc, dongKhoa, 0, n);
+                        for (var i = 0; i < n; i++) dem[i] ^= dongKhoa[i];
                         sha.AppendData(dem, 0, n);
                         ra.Write(dem, 0, n);
                         muc += n;
@@ -409,7 +409,7 @@ public sealed class BoCapNhat
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(o2);
+            CryptographicOperations.ZeroMemory(dongKhoa);
             try { if (File.Exists(dich)) File.Delete(dich); }
             catch { }
         }
@@ -435,7 +435,7 @@ public sealed class BoCapNhat
     internal static CfgDrm DocCfgDrm(IEnumerable<string> dong)
     {
         var cfg = new CfgDrm();
-        var thieu = new List<string[]>();
+        var dongTep = new List<string[]>();
         foreach (var goc in dong ?? Enumerable.Empty<string>())
         {
             var d = (goc ?? "").Trim();
@@ -443,11 +443,11 @@ public sealed class BoCapNhat
                 && int.TryParse(d[8..].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var s) && s > 0)
                 cfg.KhoaSo = s;
             else if (d.StartsWith("tep=", StringComparison.Ordinal))
-                thieu.Add(d[4..].Split('|'));
+                dongTep.Add(d[4..].Split('|'));
         }
         // tep= lines are parsed after all lines have been read, so a khoa_so= line anywhere in the
         // file sets the default for entries that give no number.
-        foreach (var f in thieu)
+        foreach (var f in dongTep)
         {
             // The key field must be exactly 32 hex characters, which is 16 bytes. Shorter, longer
             // or non-hex keys are skipped.

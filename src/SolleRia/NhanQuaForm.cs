@@ -190,10 +190,10 @@ namespace SolleRia
             bool haiNut = nut1 != null;
             using var hop = new HopThoaiLC(gd, tieuDe, new Size(460, 10));
             int rong = hop.P(428);
-            var ngo = new Size(rong, 0);
+            var khungChu = new Size(rong, 0);
             // The text is measured at the wrapped width so the box fits it exactly. A null message
             // is treated as empty.
-            var coChu = TextRenderer.MeasureText(noiDung ?? "", hop.Font, ngo,
+            var coChu = TextRenderer.MeasureText(noiDung ?? "", hop.Font, khungChu,
                 TextFormatFlags.WordBreak | TextFormatFlags.GlyphOverhangPadding);
             // The extra 10 pixels leave room for line spacing. The vertical scrollbar on the next
             // lines appears only when this cap cuts the text short.

@@ -434,13 +434,13 @@ sealed class WebNhung : Form
                 // channel or answered with a 502.
                 if (ChoPhep(e.Request.Uri) && Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out Uri? u)
                     && u.Scheme != "https") return; // chỉ HTTPS đi qua kênh ghim của launcher
-                using var ho = e.GetDeferral();
+                using var hoan = e.GetDeferral();
                 try
                 {
                     if (!ChoPhep(e.Request.Uri)) throw new InvalidDataException("Trang không được phép.");
-                    List<KeyValuePair<string, string>> cac = [];
-                    foreach (var kv in e.Request.Headers) cac.Add(new(kv.Key, kv.Value));
-                    var tl = await _kenh.Gui(new Uri(e.Request.Uri), e.Request.Method, cac,
+                    List<KeyValuePair<string, string>> tieuDe = [];
+                    foreach (var kv in e.Request.Headers) tieuDe.Add(new(kv.Key, kv.Value));
+                    var tl = await _kenh.Gui(new Uri(e.Request.Uri), e.Request.Method, tieuDe,
                         e.Request.Content, _dong.Token);
                     // After close, the response is not set. The deferral is still completed by the
                     // using block.
