@@ -275,9 +275,9 @@ sealed class WebNhung : Form
         // instead of reaching the network. Only loopback bypasses it. The host argument is not
         // used.
         return "--proxy-server=http://127.0.0.1:9 --proxy-bypass-list=<-loopback>"
-                            + " --disable-background-networking --disable-component-update --disable-sync --no-pings"
-                            + " --dns-prefetch-disable --disable-domain-reliability --disable-client-side-phishing-detection"
-                            + " --no-first-run --disable-features=msSmartScreenProtection,msEdgeEnhanceSecurityMode";
+             + " --disable-background-networking --disable-component-update --disable-sync --no-pings"
+             + " --dns-prefetch-disable --disable-domain-reliability --disable-client-side-phishing-detection"
+             + " --no-first-run --disable-features=msSmartScreenProtection,msEdgeEnhanceSecurityMode";
     }
     /// <summary>Thư mục dữ liệu riêng theo máy — ký tự ngoài chữ, số, '.', '-' đổi thành '_'.</summary>
     private static string ThuMucMay(string duLieu, string may)
